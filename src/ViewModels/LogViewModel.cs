@@ -25,6 +25,7 @@ namespace PelneFen.ViewModels
         public LogViewModel(OperationLogService logService)
         {
             _logService = logService;
+            LoadShopList();
         }
 
         [RelayCommand]
@@ -46,7 +47,7 @@ namespace PelneFen.ViewModels
             // match the combo box items after the first.
             if (SelectedModuleIndex > 0)
             {
-                var modules = new[] { "标准计划", "智能推广", "人群定向", "浏览器", "概览", "系统" };
+                var modules = new[] { "标准计划", "智能推广", "人群定向", "推广单元", "浏览器", "概览", "系统" };
                 filter.Modules = new List<string> { modules[SelectedModuleIndex - 1] };
             }
 
