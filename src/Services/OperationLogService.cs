@@ -294,7 +294,7 @@ namespace PelneFen.Services
                                 totalCount += count;
 
                                 // 分页查询
-                                var skip = Math.Max(0, (filter.PageIndex - 1) * filter.PageSize - allLogs.Count);
+                                var skip = Math.Max(0, (filter.PageIndex - 1) * filter.PageSize - (totalCount - count));
                                 var take = filter.PageSize - allLogs.Count;
 
                                 // Once the page is full, this leaves the database loop before

@@ -62,7 +62,7 @@ namespace PelneFen.ViewModels
                     break;
                 case 1:
                     filter.StartTime = now.Date.AddDays(-1);
-                    filter.EndTime = now.Date;
+                    filter.EndTime = now.Date.AddSeconds(-1);
                     break;
                 case 2:
                     filter.StartTime = now.AddDays(-7);
