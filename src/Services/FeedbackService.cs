@@ -42,6 +42,31 @@ namespace PelneFen.Services
 
             _offlineCachePath = Path.Combine(appDataPath, "offline_cache.json");
             _historyPath = Path.Combine(appDataPath, "history.json");
+            _apiBaseUrl = LoadBaseUrl() ?? _apiBaseUrl;
+        }
+
+        /// <summary>
+        /// 读取 Config/feedback.json 中的服务器地址 {"baseUrl": ...}，文件缺失或无效时返回 null
+        /// </summary>
+        private static string? LoadBaseUrl()
+        {
+            try
+            {
+                var configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "feedback.json");
+                if (!File.Exists(configPath))
+                {
+                    return null;
+                }
+
+                using var doc = JsonDocument.Parse(File.ReadAllText(configPath));
+                var baseUrl = doc.RootElement.GetProperty("baseUrl").GetString();
+                return string.IsNullOrWhiteSpace(baseUrl) ? null : baseUrl;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"加载反馈配置失败：{ex.Message}");
+                return null;
+            }
         }
 
         /// <summary>
