@@ -86,4 +86,20 @@ public class OperationLogServiceTests
         Assert.Equal(new[] { "第3条", "第2条" }, page2.Select(l => l.Summary));
         Assert.Equal("第1条", Assert.Single(Query(new LogFilter { PageIndex = 3, PageSize = 2 })).Summary);
     }
+
+    [Fact]
+    public void PagesSpanTheFilesOfSeveralShopsWithoutLosingRows()
+    {
+        var otherShop = Guid.NewGuid().ToString("N");
+        for (var i = 1; i <= 3; i++) _service.Log(_shop, "店铺A", "系统", "操作", $"A{i}");
+        for (var i = 1; i <= 3; i++) _service.Log(otherShop, "店铺B", "系统", "操作", $"B{i}");
+        WaitFor(3);
+        WaitFor(3, otherShop);
+
+        var seen = new List<string>();
+        for (var page = 1; page <= 3; page++)
+            seen.AddRange(_service.Query(new LogFilter { ShopIds = new List<string> { _shop, otherShop }, PageIndex = page, PageSize = 2 })
+                .Items.Select(l => l.Summary));
+        Assert.Equal(new[] { "A1", "A2", "A3", "B1", "B2", "B3" }, seen.OrderBy(x => x));
+    }
 }
