@@ -268,7 +268,7 @@ public class ScriptExecutionService
         // unknown logic value matches none.
         return script.ConditionLogic switch
         {
-            ConditionLogic.All => matchCount == script.Conditions.Count,
+            ConditionLogic.All or ConditionLogic.And => matchCount == script.Conditions.Count,
             ConditionLogic.Any => matchCount > 0,
             ConditionLogic.Count => matchCount >= script.MinConditionCount,
             _ => false
