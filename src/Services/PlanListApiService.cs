@@ -40,7 +40,7 @@ public class PlanListApiService
         return Path.Combine(cacheDir, fileName);
     }
 
-    public static (bool isValid, DateTime cacheTime) IsCacheValid(string cacheFile)
+    public static (bool IsValid, DateTime LastModified) IsCacheValid(string cacheFile)
     {
         if (!File.Exists(cacheFile))
         {
