@@ -1199,6 +1199,22 @@ else if (view is PlanListView planListView)
         }
 
         /// <summary>
+        /// 按账号ID返回已打开店铺标签的浏览器（功能0的BrowserView），未打开时返回null；需在UI线程调用
+        /// </summary>
+        public ChromiumWebBrowser? GetBrowserForAccount(string accountId)
+        {
+            if (DataContext is MainViewModel vm)
+            {
+                var tab = vm.ShopTabs.FirstOrDefault(t => t.AccountId == accountId);
+                if (tab != null && _functionViews.TryGetValue(GetFunctionKey(tab.Id, 0), out var view) && view is BrowserView browserView)
+                {
+                    return browserView.GetBrowser();
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Returns the selected tab's Id.
         /// </summary>
         public string? GetCurrentAccountId()

@@ -236,6 +236,8 @@ public class ScheduleService : IDisposable
 
     public AutoOptimizeService GetAutoOptimizeService() => _autoOptimizeService;
 
+    public ScriptExecutionService GetExecutionService() => _executionService;
+
     public void Dispose()
     {
         if (_disposed) return;

@@ -144,10 +144,10 @@ public class ScriptExecutionService
 
             OnProgress(shop.Id, shop.ShopName, "正在获取计划数据...");
             
-            // The window covers 30 days back from today's date through today, and it is recomputed
-            // on every shop.
+            // The window is the script's DataDays days ending today (1 = today only, 7 = today and
+            // the 6 days before), and it is recomputed on every shop.
             var today = DateTime.Today;
-            var startDate = today.AddDays(-30);
+            var startDate = today.AddDays(1 - script.DataDays);
             var endDate = today;
 
             string promotionType = script.PlanType switch

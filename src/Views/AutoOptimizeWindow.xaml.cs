@@ -89,8 +89,7 @@ namespace PelneFen.Views
             _scheduleService.ScriptStarted += ScheduleService_ScriptStarted;
             _scheduleService.ScriptExecuted += ScheduleService_ScriptExecuted;
 
-            // GetExecutionService returns null here, so the progress handler is attached only when
-            // a service is supplied.
+            // GetExecutionService hands back the scheduler's executor, so its progress reaches the log.
             var executionService = GetExecutionService();
             if (executionService != null)
             {
@@ -102,7 +101,7 @@ namespace PelneFen.Views
 
         private ScriptExecutionService? GetExecutionService()
         {
-            return null;
+            return _scheduleService.GetExecutionService();
         }
 
         /// <summary>
