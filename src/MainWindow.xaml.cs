@@ -906,30 +906,7 @@ else if (view is PlanListView planListView)
                 }
             }
             
-            return GetDefaultShortcuts();
-        }
-        
-        private List<ShortcutKey> GetDefaultShortcuts()
-        {
-            return new List<ShortcutKey>
-            {
-                new ShortcutKey { Action = "Minimize", Key = Key.M, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Maximize", Key = Key.M, Modifiers = ModifierKeys.Control | ModifierKeys.Shift },
-                new ShortcutKey { Action = "Close", Key = Key.W, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "NextShop", Key = Key.Tab, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "PrevShop", Key = Key.Tab, Modifiers = ModifierKeys.Control | ModifierKeys.Shift },
-                new ShortcutKey { Action = "AddShop", Key = Key.N, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Settings", Key = Key.OemComma, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "LogWindow", Key = Key.L, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Tab1", Key = Key.D1, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Tab2", Key = Key.D2, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Tab3", Key = Key.D3, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Tab4", Key = Key.D4, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Tab5", Key = Key.D5, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Refresh", Key = Key.F5, Modifiers = ModifierKeys.None },
-                new ShortcutKey { Action = "Reload", Key = Key.F5, Modifiers = ModifierKeys.Control },
-                new ShortcutKey { Action = "Escape", Key = Key.Escape, Modifiers = ModifierKeys.None }
-            };
+            return SettingsViewModel.GetDefaultShortcuts();
         }
         
         /// <summary>

@@ -316,6 +316,23 @@ namespace PelneFen.Views
             }
         }
 
+        /// <summary>
+        /// 导出当前显示的计划（按可见列）到 Excel
+        /// </summary>
+        private void Export_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var columns = _columnConfigService.ExtractColumnConfig(PlanDataGrid, ListType.DisplayPlanList).Where(c => c.IsVisible).ToList();
+                var filePath = new ExportService().ExportPlans(PlanDataGrid.Items.OfType<DisplayPlanData>().ToList(), ListTitleText.Text, columns);
+                MessageBox.Show($"已导出到：{filePath}", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"导出失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         #endregion
 
         #region 方法

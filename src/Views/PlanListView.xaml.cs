@@ -2726,6 +2726,23 @@ namespace PelneFen.Views
             }
         }
 
+        /// <summary>
+        /// 导出当前显示的计划（按可见列）到 Excel
+        /// </summary>
+        private void Export_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var columns = _columnConfigService.ExtractColumnConfig(PlanDataGrid, GetListType()).Where(c => c.IsVisible).ToList();
+                var filePath = new ExportService().ExportPlans(PlanDataGrid.Items.OfType<PlanData>().ToList(), ListTitleText.Text, columns);
+                System.Windows.MessageBox.Show($"已导出到：{filePath}", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"导出失败：{ex.Message}", "错误", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
+        }
+
         #endregion
 
         /// <summary>
