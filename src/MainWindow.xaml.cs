@@ -95,6 +95,7 @@ namespace PelneFen
             _btnAdUnit = FindName("BtnAdUnit") as RadioButton;
             
             UpdateFunctionIndicator(0);
+            LicenseStatusButton.Content = App.LicenseService?.GetLicenseStatusText();
             
             // Deferred to Loaded priority so the panel exists in the tree when it is hidden. It
             // stays hidden until a shop tab is selected.
@@ -250,6 +251,12 @@ namespace PelneFen
             }
             else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove)
             {
+                // A tab closed by CloseTabCommand alone (BrowserView.CloseCurrentTab) has its views
+                // cleaned up here too, so its browser does not stay alive.
+                foreach (var closedTab in e.OldItems?.OfType<TabItemModel>() ?? Enumerable.Empty<TabItemModel>())
+                    for (int i = 0; i <= 4; i++)
+                        if (_functionViews.Remove(GetFunctionKey(closedTab.Id, i), out var closedView)) CleanupView(closedView);
+                
                 if (viewModel.ShopTabs.Count == 0)
                 {
                     ResetToInitialState();
@@ -752,17 +759,18 @@ else if (view is PlanListView planListView)
         }
         
         /// <summary>
-        /// The state is stored under the currently selected tab, not under the tab that owns the
-        /// sender.
+        /// The state is stored under the tab that owns the sender; the buttons follow it only while
+        /// that tab is selected.
         /// </summary>
         private void BrowserView_ReadyStateChanged(object sender, bool isReady)
         {
             if (sender is BrowserView browserView && DataContext is MainViewModel viewModel)
             {
-                if (viewModel.SelectedTab != null)
+                var tab = viewModel.ShopTabs.FirstOrDefault(t => t.AccountId == browserView.GetAccountId());
+                if (tab != null)
                 {
-                    _tabReadyStates[viewModel.SelectedTab.Id] = isReady;
-                    UpdateFunctionButtonsEnabled(isReady);
+                    _tabReadyStates[tab.Id] = isReady;
+                    if (tab == viewModel.SelectedTab) UpdateFunctionButtonsEnabled(isReady);
                 }
             }
         }
@@ -1009,22 +1017,15 @@ else if (view is PlanListView planListView)
         }
         
         /// <summary>
-        /// A shortcut switches only to a view that already exists; it never creates one.
-        /// ActiveTabIndex is set even when no view exists, and the radio buttons are not updated
-        /// here.
+        /// A shortcut acts like clicking the function's radio button: only on a shop tab and only
+        /// while that button is enabled. The view is created on first use.
         /// </summary>
         private void SwitchToFunction(int functionIndex)
         {
-            if (DataContext is MainViewModel vm && vm.SelectedTab != null)
+            RadioButton?[] radioButtons = { BtnWujie, BtnStandard, BtnSmart, BtnCrowd, BtnAdUnit };
+            if (DataContext is MainViewModel vm && vm.SelectedTab is { IsHomeTab: false } && radioButtons[functionIndex]?.IsEnabled == true)
             {
-                vm.SelectedTab.ActiveTabIndex = functionIndex;
-                
-                var functionKey = GetFunctionKey(vm.SelectedTab.Id, functionIndex);
-                if (_functionViews.TryGetValue(functionKey, out var view))
-                {
-                    _browserContainer!.Content = view;
-                    UpdateFunctionIndicator(functionIndex);
-                }
+                SwitchToFunctionTab(functionIndex);
             }
         }
         
@@ -2229,6 +2230,15 @@ else if (view is PlanListView planListView)
             listWindow.Content = grid;
 
             listWindow.ShowDialog();
+        }
+
+        /// <summary>
+        /// 打开授权激活窗口，关闭后刷新标题栏的授权状态
+        /// </summary>
+        private void LicenseStatusButton_Click(object sender, RoutedEventArgs e)
+        {
+            new ActivationWindow(App.LicenseService) { Owner = this }.ShowDialog();
+            LicenseStatusButton.Content = App.LicenseService.GetLicenseStatusText();
         }
 
         private void OpenAutoOptimizeWindow_Click(object sender, RoutedEventArgs e)

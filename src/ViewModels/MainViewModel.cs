@@ -780,8 +780,8 @@ public partial class MainViewModel : ObservableObject
 
     public void SelectTab(TabItemModel tab)
     {
-        // IsSelected is kept in step with SelectedTab. Setting SelectedTab directly, as NextShop
-        // and PrevShop do, leaves the IsSelected flags unchanged.
+        // IsSelected is kept in step with SelectedTab. Setting SelectedTab directly leaves the
+        // IsSelected flags unchanged.
         foreach (var t in ShopTabs)
         {
             t.IsSelected = false;
@@ -830,7 +830,7 @@ public partial class MainViewModel : ObservableObject
         var currentIndex = ShopTabs.IndexOf(SelectedTab);
         // Navigation wraps around at both ends and includes the home tab.
         var nextIndex = (currentIndex + 1) % ShopTabs.Count;
-        SelectedTab = ShopTabs[nextIndex];
+        SelectTab(ShopTabs[nextIndex]);
     }
 
     [RelayCommand]
@@ -841,7 +841,7 @@ public partial class MainViewModel : ObservableObject
         var currentIndex = ShopTabs.IndexOf(SelectedTab);
         var prevIndex = currentIndex - 1;
         if (prevIndex < 0) prevIndex = ShopTabs.Count - 1;
-        SelectedTab = ShopTabs[prevIndex];
+        SelectTab(ShopTabs[prevIndex]);
     }
 
     [RelayCommand]
@@ -931,13 +931,8 @@ public partial class MainViewModel : ObservableObject
         }
 
         // 获取对应的 RequestContext（关键：确保使用正确的账户上下文）
-        CefSharp.IRequestContext? context = null;
-        // The request context comes from the main window's current tab, not looked up from
-        // targetAccountId.
-        if (Application.Current.MainWindow is MainWindow mainWindow)
-        {
-            context = mainWindow.GetCurrentRequestContext();
-        }
+        // The context of the browser passed in, which belongs to targetAccountId.
+        CefSharp.IRequestContext? context = browser.RequestContext;
 
         // 获取目标账号的shopName
         var targetTab = ShopTabs.FirstOrDefault(t => t.AccountId == targetAccountId);

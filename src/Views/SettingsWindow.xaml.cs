@@ -236,9 +236,6 @@ namespace PelneFen.Views
 
             _viewModel.SaveShortcuts();
 
-            // EndShortcutCapture restores only the background. The button's content was replaced
-            // with a literal string in BeginShortcutCapture, so the shortcut text comes back only
-            // if the DisplayText binding is refreshed by a property change.
             EndShortcutCapture();
 
             Growl.Success($"快捷键已设置为: {shortcut.DisplayText}");
@@ -267,6 +264,8 @@ namespace PelneFen.Views
                 // template, otherwise a finished capture leaves the button looking different from
                 // its neighbours.
                 _capturingButton.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#F0F0F0")!;
+                // BeginShortcutCapture replaced the DisplayText binding with a literal; put it back.
+                _capturingButton.SetBinding(ContentProperty, nameof(ShortcutKey.DisplayText));
             }
 
             _isCapturingShortcut = false;
