@@ -220,7 +220,7 @@ public class LicenseService
     public bool IsShopActivated(string taobaoAccount)
     {
         var shopId = ExtractShopId(taobaoAccount);
-        return _activatedShops.Any(s => s.ShopId == shopId);
+        return _activatedShops.Any(s => s.ShopId == shopId && s.ExpiresAt >= DateTime.Now);
     }
     
     /// <summary>

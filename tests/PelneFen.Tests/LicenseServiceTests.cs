@@ -45,6 +45,7 @@ public class LicenseServiceTests
             var status = service.GetShopActivationStatus(active + ":店A");
             Assert.Equal((ShopActivationStatus.Active, 10, "剩余 10 天"), (status.Status, status.RemainingDays, status.StatusText));
 
+            Assert.False(service.IsShopActivated(expired + ":店B"));
             var old = service.GetShopActivationStatus(expired + ":店B");
             Assert.Equal((ShopActivationStatus.Expired, 0, "已过期"), (old.Status, old.RemainingDays, old.StatusText));
             Assert.Equal(ShopActivationStatus.NotActivated, service.GetShopActivationStatus("SHOP-unknown:店").Status);
