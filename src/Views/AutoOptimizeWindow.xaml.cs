@@ -101,7 +101,10 @@ namespace PelneFen.Views
 
         private ScriptExecutionService? GetExecutionService()
         {
-            return _scheduleService.GetExecutionService();
+            var executionService = _scheduleService.GetExecutionService();
+            // 定时执行在后台线程调用，查找店铺标签的浏览器需回到UI线程
+            executionService.SetBrowserProvider(accountId => Dispatcher.Invoke(() => (Application.Current.MainWindow as MainWindow)?.GetBrowserForAccount(accountId)));
+            return executionService;
         }
 
         /// <summary>
