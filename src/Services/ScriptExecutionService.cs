@@ -72,10 +72,9 @@ public class ScriptExecutionService
             }
 
             result.ProcessedCount = totalProcessed;
-            // Success means no plan failed. A run where every shop errors before acting, such as
-            // having no browser or no token, still reports success with zero processed, and the
-            // reasons appear only in ErrorMessage.
-            result.Success = totalFailed == 0;
+            // Success means no plan failed and no shop reported an error (such as having no
+            // browser or no token); the reasons are in ErrorMessage.
+            result.Success = totalFailed == 0 && errors.Count == 0;
             result.Message = $"处理了 {totalProcessed} 个计划，成功 {totalSuccess} 个，失败 {totalFailed} 个";
             
             if (errors.Count > 0)

@@ -128,6 +128,7 @@ public class ScriptExecutionServiceTests
 
             var result = await service.ExecuteAsync(Script(ConditionLogic.All, closed, open));
 
+            Assert.False(result.Success);
             Assert.Equal($"{closed.ShopName}: 无法获取浏览器实例，请确保该店铺已在无界浏览中打开", result.ErrorMessage);
             Assert.Equal(1, result.ProcessedCount);
             Assert.Equal(new[] { "201" }, PausedIds(scripts));
