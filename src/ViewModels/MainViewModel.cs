@@ -543,6 +543,10 @@ public partial class MainViewModel : ObservableObject
         }
         else
         {
+            // 模糊匹配优先（筛选窗口此时只保留匹配项，值列表无法排除其余值）
+            if (filter.UseFuzzyMatch && !string.IsNullOrEmpty(filter.FuzzyMatchText))
+                return value.Contains(filter.FuzzyMatchText, StringComparison.OrdinalIgnoreCase);
+
             // 值列表筛选
             if (!filter.Items.Any())
                 return true;

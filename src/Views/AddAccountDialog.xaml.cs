@@ -41,8 +41,6 @@ namespace PelneFen.Views
             _accountService = accountService;
             InitializeComponent();
             
-            DataContext = this;
-            
             if (accountToEdit != null)
             {
                 ShopName = accountToEdit.ShopName;
@@ -50,6 +48,9 @@ namespace PelneFen.Views
                 RememberPassword = accountToEdit.RememberPassword;
                 _accountToEdit = accountToEdit;
             }
+            
+            // 属性无变更通知，须在赋值之后设置 DataContext，编辑时输入框才显示原值
+            DataContext = this;
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -225,6 +225,8 @@ public partial class CreateSmartPlanDialog : Window, INotifyPropertyChanged
         // Sets the field directly so the setter does not run. Then UpdateConstraintUI fills the
         // label and value explicitly.
         if (PromotionTypes.Count > 0) _selectedPromotionType = PromotionTypes[0];
+        // The binding already read null when DataContext was set, so the combo box is told here.
+        OnPropertyChanged(nameof(SelectedPromotionType));
         UpdateConstraintUI();
         ValidateInput();
     }
