@@ -254,6 +254,8 @@ public class AutoOptimizeService
             {
                 script.Id = Guid.NewGuid().ToString("N");
             }
+            // 定时调度按 NextRunTime 判断，新脚本需算出下次执行时间
+            script.NextRunTime = script.CalculateNextRunTime();
             _scripts.Add(script);
             SaveScripts();
         }
@@ -271,6 +273,8 @@ public class AutoOptimizeService
             {
                 // The whole object is replaced, so the caller's copy must carry the run counters
                 // and times it wants kept.
+                // 执行时间或周期可能已改，重新计算下次执行时间
+                script.NextRunTime = script.CalculateNextRunTime();
                 _scripts[index] = script;
                 SaveScripts();
                 return true;

@@ -101,7 +101,8 @@ namespace PelneFen.ViewModels
             };
             foreach (var shopId in shopIds)
             {
-                ShopList.Add(new KeyValuePair<string, string>(shopId, shopId));
+                // 日志目录按账号ID命名，显示时换成店铺名（账号已删除时显示ID）
+                ShopList.Add(new KeyValuePair<string, string>(shopId, new AccountService().GetAccountById(shopId)?.ShopName ?? shopId));
             }
         }
     }

@@ -408,7 +408,7 @@ namespace PelneFen.Views
 
     /// <summary>
     /// The same converter feeds both Text and Foreground: a string target gets the label, any other
-    /// target gets a colour string. Non-bool input always yields the custom label text.
+    /// target gets a colour brush. Non-bool input always yields the custom label text.
     /// </summary>
     public class BoolToTextConverter : System.Windows.Data.IValueConverter
     {
@@ -422,7 +422,8 @@ namespace PelneFen.Views
                 }
                 else
                 {
-                    return b ? "#3B82F6" : "#666666";
+                    // 绑定不会把转换器返回的字符串再转成 Brush，须直接返回画刷
+                    return new BrushConverter().ConvertFromString(b ? "#3B82F6" : "#666666")!;
                 }
             }
             return "自定义";

@@ -431,11 +431,13 @@ namespace PelneFen.Views
         /// </summary>
         private void UpdateNextRunPreview()
         {
+            // 计算时临时启用，算完恢复原值（编辑的是服务中的同一对象，不能因预览被禁用）
+            var wasEnabled = Script.IsEnabled;
             try
             {
                 Script.IsEnabled = true;  
                 var nextRun = Script.CalculateNextRunTime();
-                Script.IsEnabled = false; 
+                Script.IsEnabled = wasEnabled; 
                 if (nextRun.HasValue)
                 {
                     NextRunPreview = $"下次执行时间: {nextRun.Value:yyyy-MM-dd HH:mm}";
@@ -447,6 +449,7 @@ namespace PelneFen.Views
             }
             catch
             {
+                Script.IsEnabled = wasEnabled;
                 NextRunPreview = "时间格式错误";
             }
         }

@@ -208,6 +208,22 @@ public class ModelTests
         service.DeleteScript(byDefault.Id);
     }
 
+    [Fact]
+    public void AddedAndEditedScriptsCarryTheNextRunTimeTheSchedulerWaitsFor()
+    {
+        var service = new AutoOptimizeService();
+        var script = new AutoOptimizeScript { Name = "测试-" + Guid.NewGuid().ToString("N"), ExecutionTime = "23:59" };
+        service.AddScript(script);
+        Assert.Equal(script.CalculateNextRunTime(), service.GetScriptById(script.Id)!.NextRunTime);
+
+        // The edit dialog hands back the same object with a new time: the run time follows it.
+        script.ExecutionTime = "0:30";
+        service.UpdateScript(script);
+        Assert.Equal(new TimeSpan(0, 30, 0), service.GetScriptById(script.Id)!.NextRunTime!.Value.TimeOfDay);
+
+        service.DeleteScript(script.Id);
+    }
+
     /// <summary>The home totals' parse rule (MainViewModel.TryParseValue): strips ¥ , 元 % and skips placeholders.</summary>
     private static decimal? ParseCard(string value)
     {

@@ -36,8 +36,11 @@ public class OperationLogServiceTests
         new OperationLogService().Log(_shop, "店铺A", "标准计划", "暂停", "批量暂停了 1 个计划");
         WaitFor(2);
 
+        // The shop filter lists the shop under its name while the account exists.
+        new AccountService().AddAccount(new Account { Id = _shop, TaobaoAccount = "tb_" + _shop, ShopName = "店铺A" });
         var vm = new LogViewModel(_service);
-        Assert.Contains(vm.ShopList, p => p.Key == _shop);
+        new AccountService().DeleteAccount(_shop);
+        Assert.Contains(vm.ShopList, p => p.Key == _shop && p.Value == "店铺A");
         vm.SelectedShopId = _shop;
         vm.SelectedModuleIndex = 4; // 全部模块, 标准计划, 智能推广, 人群定向, 推广单元
         vm.LoadLogs();
