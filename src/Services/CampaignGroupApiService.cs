@@ -113,7 +113,10 @@ public class CampaignGroupApiService
         return result;
     }
 
-    private async Task<string?> ExecutePostRequestAsync(
+    /// <summary>
+    /// Also used by DeliveryTemplateService, whose requests take the same form.
+    /// </summary>
+    internal static async Task<string?> ExecutePostRequestAsync(
         CefSharp.Wpf.ChromiumWebBrowser browser, 
         string url, 
         string requestBody)

@@ -178,7 +178,7 @@ public class DeliveryTemplateService
             }
 
             var url = $"{apiUrl}?csrfId={Uri.EscapeDataString(shopToken.CsrfId)}&bizCode={bizCode}";
-            var responseBody = await ExecutePostRequestAsync(browser, url, JsonSerializer.Serialize(body));
+            var responseBody = await CampaignGroupApiService.ExecutePostRequestAsync(browser, url, JsonSerializer.Serialize(body));
 
             if (string.IsNullOrEmpty(responseBody))
             {
@@ -215,63 +215,5 @@ public class DeliveryTemplateService
             result.Message = $"获取{name}失败: " + ex.Message;
             return result;
         }
-    }
-
-    private async Task<string?> ExecutePostRequestAsync(
-        CefSharp.Wpf.ChromiumWebBrowser browser,
-        string url,
-        string requestBody)
-    {
-        try
-        {
-            // 网络错误时 Promise 也以 JSON 文本 resolve，不会 reject
-            var script = $@"
-(function() {{
-    return new Promise(function(resolve, reject) {{
-        var xhr = new XMLHttpRequest();
-        xhr.open('POST', '{url}', true);
-        xhr.setRequestHeader('Content-Type', 'application/json');
-        xhr.setRequestHeader('Accept', 'application/json');
-        xhr.setRequestHeader('Referer', window.location.href);
-        xhr.setRequestHeader('Origin', 'https://one.alimama.com');
-        xhr.withCredentials = true;
-        xhr.onload = function() {{
-            try {{
-                resolve(xhr.responseText);
-            }} catch(e) {{
-                resolve(JSON.stringify({{ error: e.message }}));
-            }}
-        }};
-        xhr.onerror = function() {{
-            resolve(JSON.stringify({{ error: 'Network error' }}));
-        }};
-        xhr.send('{EscapeJsonForJs(requestBody)}');
-    }});
-}})();
-";
-            var result = await browser.EvaluateScriptAsync(script);
-
-            if (result.Success && result.Result != null)
-            {
-                return result.Result.ToString();
-            }
-
-            return null;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// 转义为可放入单引号 JS 字符串的 JSON（先转义反斜杠）
-    /// </summary>
-    private static string EscapeJsonForJs(string json)
-    {
-        return json.Replace("\\", "\\\\")
-                   .Replace("'", "\\'")
-                   .Replace("\r", "\\r")
-                   .Replace("\n", "\\n");
     }
 }
