@@ -254,8 +254,15 @@ namespace PelneFen
                 // A tab closed by CloseTabCommand alone (BrowserView.CloseCurrentTab) has its views
                 // cleaned up here too, so its browser does not stay alive.
                 foreach (var closedTab in e.OldItems?.OfType<TabItemModel>() ?? Enumerable.Empty<TabItemModel>())
+                {
                     for (int i = 0; i <= 4; i++)
-                        if (_functionViews.Remove(GetFunctionKey(closedTab.Id, i), out var closedView)) CleanupView(closedView);
+                    {
+                        if (_functionViews.Remove(GetFunctionKey(closedTab.Id, i), out var closedView))
+                        {
+                            CleanupView(closedView);
+                        }
+                    }
+                }
                 
                 if (viewModel.ShopTabs.Count == 0)
                 {
@@ -766,7 +773,7 @@ else if (view is PlanListView planListView)
         {
             if (sender is BrowserView browserView && DataContext is MainViewModel viewModel)
             {
-                var tab = viewModel.ShopTabs.FirstOrDefault(t => t.AccountId == browserView.GetAccountId());
+                var tab = GetTabForBrowserView(browserView);
                 if (tab != null)
                 {
                     _tabReadyStates[tab.Id] = isReady;
@@ -809,7 +816,8 @@ else if (view is PlanListView planListView)
                     return;
                 
                 var browser = browserView.GetBrowser();
-                var accountId = browserView.GetAccountId();
+                // The tab's own account id, not a login account picked in the browser toolbar.
+                var accountId = GetTabForBrowserView(browserView)?.AccountId;
                 
                 if (browser != null && !string.IsNullOrEmpty(accountId))
                 {
@@ -1188,6 +1196,18 @@ else if (view is PlanListView planListView)
                 {
                     return browserView.GetBrowser();
                 }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 返回功能0视图为该 BrowserView 的店铺标签，未找到时返回null
+        /// </summary>
+        public TabItemModel? GetTabForBrowserView(BrowserView browserView)
+        {
+            if (DataContext is MainViewModel vm)
+            {
+                return vm.ShopTabs.FirstOrDefault(t => _functionViews.TryGetValue(GetFunctionKey(t.Id, 0), out var view) && view == browserView);
             }
             return null;
         }

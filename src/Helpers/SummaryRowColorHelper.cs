@@ -24,7 +24,7 @@ namespace PelneFen.Helpers
         {
             if (string.IsNullOrEmpty(header)) return Gray;
             if (ContainsAny(header, "花费", "消耗", "成本", "预算")) return Red;
-            if (ContainsAny(header, "成交", "销售", "投产", "ROI", "转化", "加购", "收藏", "盈亏", "利润")) return Green;
+            if (ContainsAny(header, "成交", "销售", "投产", "ROI", "转化", "加购", "收藏", "盈亏", "盈利", "利润")) return Green;
             if (ContainsAny(header, "展现", "点击", "曝光", "访客")) return Blue;
             return Gray;
         }

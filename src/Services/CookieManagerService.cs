@@ -49,6 +49,28 @@ namespace PelneFen.Services
         }
 
         /// <summary>
+        /// 忘记已保存的 Cookie（删除 cookies.json 并清空 Account.CookieData）
+        /// </summary>
+        public static void ForgetCookies(string accountId)
+        {
+            if (string.IsNullOrEmpty(accountId)) return;
+
+            var filePath = GetCookieFilePath(accountId);
+            if (File.Exists(filePath))
+            {
+                File.Delete(filePath);
+            }
+
+            var accountService = new AccountService();
+            var account = accountService.GetAccountById(accountId);
+            if (account != null)
+            {
+                account.CookieData = null;
+                accountService.UpdateAccount(account);
+            }
+        }
+
+        /// <summary>
         /// 将已保存的未过期 Cookie 写回浏览器
         /// </summary>
         public static async Task LoadCookiesAsync(string accountId, ICookieManager cookieManager)

@@ -428,7 +428,8 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public void RefreshHomeData()
     {
-        UpdateHomeShopDataList();
+        // Rebuilds the home cards too; UpdateHomeOverviewCards also rebuilds the rows.
+        UpdateHomeOverviewCards();
         ApplyColumnFilters();
     }
 

@@ -646,8 +646,9 @@ public partial class BrowserView : UserControl
 
     private void LogoutAndRedirect()
     {
-        // 清除 cookies 并跳转到登录页面
+        // 清除 cookies 及已保存的 Cookie（否则 Navigate 会重新载入错误账号的登录状态），并跳转到登录页面
         _browser?.GetCookieManager()?.DeleteCookies("", "", null);
+        CookieManagerService.ForgetCookies(_accountId);
         Navigate("https://login.taobao.com/havanaone/login/login.htm?bizName=taobao&redirectURL=https://one.alimama.com/index.html#!/home/index");
         StatusTextBlock.Text = "请重新登录";
     }
@@ -659,8 +660,8 @@ public partial class BrowserView : UserControl
             if (Application.Current.MainWindow is not MainWindow mainWindow) return;
             if (mainWindow.DataContext is not ViewModels.MainViewModel viewModel) return;
 
-            // 查找当前Tab
-            var currentTab = viewModel.ShopTabs.FirstOrDefault(t => t.AccountId == _accountId);
+            // 查找承载本浏览器的Tab（切换登录账号后 _accountId 已不是Tab的账号）
+            var currentTab = mainWindow.GetTabForBrowserView(this);
             if (currentTab != null)
             {
                 viewModel.CloseTabCommand.Execute(currentTab);

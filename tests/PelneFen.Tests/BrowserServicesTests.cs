@@ -111,4 +111,21 @@ public class BrowserServicesTests
         Assert.Equal(new[] { "session", "tb" }, (await restored.VisitAllCookiesAsync()).Select(c => c.Name).OrderBy(n => n));
         accounts.DeleteAccount(account.Id);
     }
+
+    [Fact]
+    public async Task ForgottenCookiesAreNoLongerSavedForTheAccount()
+    {
+        var accounts = new AccountService();
+        var account = new Account { TaobaoAccount = "tb_" + Guid.NewGuid().ToString("N") };
+        accounts.AddAccount(account);
+        var live = new CookieManager();
+        await live.SetCookieAsync("https://one.alimama.com", new Cookie { Name = "session", Value = "2" });
+        await CookieManagerService.SaveCookiesAsync(account.Id, live);
+
+        CookieManagerService.ForgetCookies(account.Id);
+
+        Assert.False(CookieManagerService.HasSavedCookies(account.Id));
+        Assert.Null(accounts.GetAccountById(account.Id)!.CookieData);
+        accounts.DeleteAccount(account.Id);
+    }
 }
