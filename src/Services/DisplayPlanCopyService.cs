@@ -221,6 +221,8 @@ public class DisplayPlanCopyService
         public long OriginalCampaignId { get; set; }
         public string OriginalCampaignName { get; set; } = string.Empty;
         public string NewCampaignName { get; set; } = string.Empty;
+        public long TargetCampaignGroupId { get; set; }
+        public string TargetCampaignGroupName { get; set; } = string.Empty;
         public string Reason { get; set; } = string.Empty;
     }
 }

@@ -97,6 +97,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
             {
                 _selectedTab = value;
                 OnPropertyChanged(nameof(SelectedTab));
+                UpdateSummary();
             }
         }
     }
@@ -211,9 +212,9 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         if (sender is not WpfDataGridColumn column || _currentSummaryDataGrid == null || _currentDataGrid == null)
             return;
         
-        // Widths are matched by position. This relies on the summary grid having one column per
-        // main-grid column in the same order.
-        int columnIndex = _currentDataGrid.Columns.IndexOf(column);
+        // Widths are matched by display position. This relies on the summary grid having one
+        // column per main-grid column in the same display order.
+        int columnIndex = column.DisplayIndex;
         if (columnIndex >= 0 && columnIndex < _currentSummaryDataGrid.Columns.Count)
         {
             _currentSummaryDataGrid.Columns[columnIndex].Width = column.Width;
@@ -293,7 +294,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         // both grids line up after a reorder.
         _currentSummaryDataGrid.Columns.Clear();
 
-        foreach (var sourceColumn in _currentDataGrid.Columns)
+        foreach (var sourceColumn in _currentDataGrid.Columns.OrderBy(c => c.DisplayIndex))
         {
             if (sourceColumn is WpfDataGridTextColumn dataGridTextColumn)
             {
@@ -598,6 +599,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
         _columnConfigService.ResetToDefault(_accountId, ListType.AdUnitList);
         ApplyColumnConfig(_currentDataGrid);
+        UpdateSummary();
     }
     
     /// <summary>
@@ -1498,6 +1500,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         {
             tab.Items.Add(item);
         }
+        UpdateSummary();
     }
 
     #endregion
@@ -1865,6 +1868,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
                                 SelectedTab.Items.Remove(item);
                                 SelectedTab.AllItems.Remove(item);
                             }
+                            UpdateSummary();
                         }
                         else
                         {
@@ -2066,6 +2070,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
                                 SelectedTab.Items.Remove(item);
                                 SelectedTab.AllItems.Remove(item);
                             }
+                            UpdateSummary();
                         }
                         else
                         {
@@ -2494,6 +2499,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         {
             SelectedTab.Items.Add(item);
         }
+        UpdateSummary();
     }
     
     /// <summary>

@@ -16,13 +16,22 @@ namespace PelneFen.Views
         public BlacklistWindow()
         {
             InitializeComponent();
+            LoadShops();
+        }
 
+        /// <summary>
+        /// 加载店铺列表及各店铺的黑名单数量（保留当前选中的店铺）
+        /// </summary>
+        private void LoadShops()
+        {
+            var selectedId = ShopComboBox.SelectedValue as string;
             var accounts = new AccountService().GetAllAccounts();
             var counts = BlacklistService.GetAllShopBlacklistCounts(accounts.Select(a => a.Id).ToList());
             ShopComboBox.ItemsSource = accounts
                 .Select(a => new { a.Id, DisplayName = $"{a.ShopName} ({counts[a.Id]})" })
                 .ToList();
-            if (accounts.Count > 0) ShopComboBox.SelectedIndex = 0;
+            if (selectedId != null) ShopComboBox.SelectedValue = selectedId;
+            else if (accounts.Count > 0) ShopComboBox.SelectedIndex = 0;
         }
 
         private void ShopComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -54,6 +63,7 @@ namespace PelneFen.Views
             }
 
             var removed = _service.RemoveFromBlacklistBatch(ids);
+            LoadShops();
             LoadItems();
             MessageBox.Show($"已移除 {removed} 个商品", "完成", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -65,6 +75,7 @@ namespace PelneFen.Views
                 return;
 
             _service.ClearBlacklist();
+            LoadShops();
             LoadItems();
         }
 

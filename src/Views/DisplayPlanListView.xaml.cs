@@ -217,15 +217,14 @@ namespace PelneFen.Views
         }
 
         /// <summary>
-        /// Summary columns are matched to data columns by position. This only holds while
-        /// SyncSummaryColumns has rebuilt the summary in the same order, and only when every data
-        /// column produced a summary column.
+        /// Summary columns are matched to data columns by display position. This only holds while
+        /// every data column produced a summary column.
         /// </summary>
         private void OnColumnWidthChanged(object? sender, EventArgs e)
         {
             if (sender is DataGridColumn column && _summaryDataGrid != null)
             {
-                int index = PlanDataGrid!.Columns.IndexOf(column);
+                int index = column.DisplayIndex;
                 if (index >= 0 && index < _summaryDataGrid.Columns.Count)
                 {
                     _summaryDataGrid.Columns[index].Width = column.Width;
@@ -298,6 +297,7 @@ namespace PelneFen.Views
             if (string.IsNullOrEmpty(_accountId)) return;
             _columnConfigService.ResetToDefault(_accountId, ListType.DisplayPlanList);
             ApplyColumnConfig();
+            UpdateSummary();
         }
 
         private void SaveColumnConfig_Click(object sender, RoutedEventArgs e)
@@ -694,7 +694,7 @@ namespace PelneFen.Views
 
             _summaryDataGrid.Columns.Clear();
 
-            foreach (var column in PlanDataGrid.Columns)
+            foreach (var column in PlanDataGrid.Columns.OrderBy(c => c.DisplayIndex))
             {
                 if (column is DataGridTextColumn textColumn && textColumn.Binding is System.Windows.Data.Binding originalBinding)
                 {
@@ -1645,6 +1645,8 @@ namespace PelneFen.Views
                             OriginalCampaignId = task.OriginalCampaignId,
                             OriginalCampaignName = task.OriginalCampaignName,
                             NewCampaignName = task.NewCampaignName,
+                            TargetCampaignGroupId = task.TargetCampaignGroupId,
+                            TargetCampaignGroupName = task.TargetCampaignGroupName,
                             Reason = result.Message
                         });
                     }
@@ -1681,10 +1683,7 @@ namespace PelneFen.Views
 
                     if (result2 == MessageBoxResult.Yes)
                     {
-                        // Every retry goes to the group of the first selected plan, not to each
-                        // task's own target group. When nothing is selected the group id is 0, and
-                        // the group name lookup then falls back to an empty string.
-                        await RetryFailedCopies(copyService, browser, tokenInfo, failedItems, selectedItems.FirstOrDefault()?.CampaignGroupId ?? 0);
+                        await RetryFailedCopies(copyService, browser, tokenInfo, failedItems);
                     }
                 }
 
@@ -1705,8 +1704,7 @@ namespace PelneFen.Views
         }
 
         private async Task RetryFailedCopies(DisplayPlanCopyService copyService, CefSharp.Wpf.ChromiumWebBrowser browser,
-            GlobalTokenService.ShopTokenInfo tokenInfo, List<DisplayPlanCopyService.FailedCopyInfo> failedItems,
-            long defaultGroupId)
+            GlobalTokenService.ShopTokenInfo tokenInfo, List<DisplayPlanCopyService.FailedCopyInfo> failedItems)
         {
             var retryCount = failedItems.Count;
             var retrySuccess = 0;
@@ -1719,14 +1717,6 @@ namespace PelneFen.Views
             try
             {
                 var parentWindow = Window.GetWindow(this) as MainWindow;
-                var groupService = new CampaignGroupApiService();
-                var groupResult = await groupService.GetCampaignGroupsAsync(
-                    _accountId, browser, CampaignGroupApiService.BizCodeType.OnebpDisplay);
-
-                var targetGroupId = defaultGroupId;
-                // When no fetched group matches the id, or the group fetch failed and returned no
-                // groups, the name passed to the copy service is an empty string.
-                var targetGroupName = groupResult.Groups.FirstOrDefault(g => g.CampaignGroupId == targetGroupId)?.CampaignGroupName ?? "";
 
                 for (int i = 0; i < retryCount; i++)
                 {
@@ -1741,8 +1731,8 @@ namespace PelneFen.Views
                         browser,
                         item.OriginalCampaignId,
                         retryName,
-                        targetGroupId,
-                        targetGroupName,
+                        item.TargetCampaignGroupId,
+                        item.TargetCampaignGroupName,
                         tokenInfo.CsrfId,
                         tokenInfo.LoginPointId);
 

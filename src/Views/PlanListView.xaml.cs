@@ -285,10 +285,10 @@ namespace PelneFen.Views
         {
             if (sender is DataGridColumn column && _summaryDataGrid != null)
             {
-                // Matches columns by index, which only lines up while every main column has a
-                // summary column. SyncSummaryColumns skips template columns that
-                // GetBindingPathFromHeader cannot map, and any skipped column shifts the indices.
-                var columnIndex = PlanDataGrid.Columns.IndexOf(column);
+                // Matches columns by display position, which only lines up while every main column
+                // has a summary column. SyncSummaryColumns skips template columns that
+                // GetBindingPathFromHeader cannot map, and any skipped column shifts the positions.
+                var columnIndex = column.DisplayIndex;
                 if (columnIndex >= 0 && columnIndex < _summaryDataGrid.Columns.Count)
                 {
                     _summaryDataGrid.Columns[columnIndex].Width = column.Width;
@@ -305,8 +305,7 @@ namespace PelneFen.Views
         /// </summary>
         private void PlanDataGrid_ColumnReordered(object? sender, DataGridColumnEventArgs e)
         {
-            // Reordering changes display order only. The summary columns are still rebuilt from
-            // Columns, which keeps declaration order.
+            // Reordering changes display order only, which SyncSummaryColumns follows.
             ScheduleColumnConfigSave();
             SyncSummaryColumns();
             UpdateSummaryData();
@@ -380,6 +379,7 @@ namespace PelneFen.Views
             var listType = GetListType();
             _columnConfigService.ResetToDefault(_accountId, listType);
             ApplyColumnConfig();
+            UpdateSummary();
         }
 
         /// <summary>
@@ -942,7 +942,7 @@ namespace PelneFen.Views
 
             _summaryDataGrid.Columns.Clear();
             
-            foreach (var column in PlanDataGrid.Columns)
+            foreach (var column in PlanDataGrid.Columns.OrderBy(c => c.DisplayIndex))
             {
                 // 跳过 TemplateColumn（如CheckBox列），只添加有Binding的列
                 if (column is DataGridTextColumn textCol && textCol.Binding != null)
