@@ -48,6 +48,8 @@ public class ScheduleService : IDisposable
         Console.WriteLine("[ScheduleService] 调度服务已停止");
     }
 
+    public bool IsRunning => _timer.Enabled;
+
     /// <summary>
     /// async void is required by the Elapsed handler signature; any exception escaping here would
     /// not be observed by the caller.
@@ -73,7 +75,7 @@ public class ScheduleService : IDisposable
         }
     }
 
-    private bool ShouldExecute(AutoOptimizeScript script, DateTime now)
+    internal bool ShouldExecute(AutoOptimizeScript script, DateTime now)
     {
         lock (_lock)
         {
@@ -92,11 +94,10 @@ public class ScheduleService : IDisposable
         }
 
         var diff = (script.NextRunTime.Value - now).TotalMinutes;
-        // The timer fires every 60 seconds, so a ±1 minute window around NextRunTime makes sure
-        // one tick falls inside it. NextRunTime is not moved forward here, so two consecutive
-        // ticks can both match; _runningScripts only blocks the second while the first is still
-        // running.
-        return diff <= 1 && diff >= -1;
+        // The timer fires every 60 seconds, so exactly one tick falls in the minute from
+        // NextRunTime on; the run then moves NextRunTime past now, so the same time never matches
+        // again.
+        return diff <= 0 && diff > -1;
     }
 
     private async Task ExecuteScriptAsync(AutoOptimizeScript script)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -17,9 +18,10 @@ namespace PelneFen.Views
     public partial class AutoOptimizeWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
-        /// Owns the scheduler; the optimize service is taken from it so both work on the same
-        /// script store.
+        /// The program's one scheduler, created at the first opening and reused by every later
+        /// one; the optimize service is taken from it so both work on the same script store.
         /// </summary>
+        private static ScheduleService? _sharedScheduleService;
         private readonly ScheduleService _scheduleService;
         private readonly AutoOptimizeService _autoOptimizeService;
         private ObservableCollection<AutoOptimizeScript> _scripts;
@@ -82,8 +84,11 @@ namespace PelneFen.Views
             InitializeComponent();
             DataContext = this;
 
-            _scheduleService = new ScheduleService();
+            _scheduleService = _sharedScheduleService ??= new ScheduleService();
             _autoOptimizeService = _scheduleService.GetAutoOptimizeService();
+            // 勾选框显示调度服务是否仍在运行（可能由上次打开的窗口启动）
+            _isScheduleEnabled = _scheduleService.IsRunning;
+            OnPropertyChanged(nameof(IsScheduleEnabled));
             _scripts = new ObservableCollection<AutoOptimizeScript>();
 
             _scheduleService.ScriptStarted += ScheduleService_ScriptStarted;
@@ -171,7 +176,8 @@ namespace PelneFen.Views
             var dialog = new ScriptEditDialog();
             dialog.Owner = this;
             dialog.SetWindowTitle("编辑优化任务");
-            dialog.SetScript(SelectedScript);
+            // 编辑 JSON 往返得到的副本，取消时存储的脚本不变，保存时才由 UpdateScript 替换
+            dialog.SetScript(JsonSerializer.Deserialize<AutoOptimizeScript>(JsonSerializer.Serialize(SelectedScript))!);
             if (dialog.ShowDialog() == true)
             {
                 var updatedScript = dialog.GetScript();
@@ -202,7 +208,11 @@ namespace PelneFen.Views
 
             if (result == MessageBoxResult.Yes)
             {
-                _autoOptimizeService.DeleteScript(SelectedScript.Id);
+                if (!_autoOptimizeService.DeleteScript(SelectedScript.Id))
+                {
+                    MessageBox.Show($"任务 \"{SelectedScript.Name}\" 是内置模板，不能删除。\n\n内置模板可以禁用，或通过【重置内置】按钮恢复默认配置。", "无法删除", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
                 LoadScripts();
                 // The name is read from SelectedScript after the reload; this relies on the old
                 // object still being held by SelectedScript.
@@ -370,6 +380,18 @@ namespace PelneFen.Views
         private void ExecutionService_ProgressChanged(object sender, ExecutionProgressEventArgs e)
         {
             Dispatcher.Invoke(() => AppendLog($"[{e.ShopName}] {e.Message}"));
+        }
+
+        /// <summary>
+        /// The scheduler outlives the window, so its events are detached here and no longer reach
+        /// a closed window's log.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            _scheduleService.ScriptStarted -= ScheduleService_ScriptStarted;
+            _scheduleService.ScriptExecuted -= ScheduleService_ScriptExecuted;
+            _scheduleService.GetExecutionService().ProgressChanged -= ExecutionService_ProgressChanged;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

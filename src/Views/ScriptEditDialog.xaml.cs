@@ -431,7 +431,7 @@ namespace PelneFen.Views
         /// </summary>
         private void UpdateNextRunPreview()
         {
-            // 计算时临时启用，算完恢复原值（编辑的是服务中的同一对象，不能因预览被禁用）
+            // 计算时临时启用，算完恢复原值（保存时写回的就是此对象，不能因预览改变启用状态）
             var wasEnabled = Script.IsEnabled;
             try
             {

@@ -162,4 +162,16 @@ public class ScriptExecutionServiceTests
         }
         finally { added.ForEach(a => new AccountService().DeleteAccount(a.Id)); }
     }
+
+    [Fact]
+    public void ScheduledTimeMatchesOnlyTheTickInTheMinuteAfterIt()
+    {
+        using var scheduler = new ScheduleService();
+        var due = DateTime.Today.AddHours(10);
+        var script = new AutoOptimizeScript { NextRunTime = due };
+
+        var matched = new[] { -90, -30, 30, 90 }.Where(s => scheduler.ShouldExecute(script, due.AddSeconds(s)));
+
+        Assert.Equal(new[] { 30 }, matched);
+    }
 }
