@@ -876,7 +876,8 @@ else if (view is PlanListView planListView)
             }
             
             var modifiers = Keyboard.Modifiers;
-            var key = e.Key;
+            // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
             
             var shortcuts = LoadShortcutConfig();
             // The first entry whose key and exact modifier set match wins. Ctrl+M and Ctrl+Shift+M

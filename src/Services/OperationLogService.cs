@@ -297,10 +297,9 @@ namespace PelneFen.Services
                                 var skip = Math.Max(0, (filter.PageIndex - 1) * filter.PageSize - (totalCount - count));
                                 var take = filter.PageSize - allLogs.Count;
 
-                                // Once the page is full, this leaves the database loop before
-                                // counting the remaining files, so TotalCount only includes the
-                                // databases read so far.
-                                if (take <= 0) break; // 已达到页大小
+                                // Once the page is full, the remaining databases are still
+                                // counted but no longer read.
+                                if (take <= 0) continue; // 已达到页大小
 
                                 var querySql = $@"
                                 SELECT Id, Timestamp, ShopName, Module, Action, Summary, BatchId, ItemCount
@@ -320,10 +319,6 @@ namespace PelneFen.Services
                                 // 单个数据库查询失败时继续下一个
                             }
                         }
-
-                        // Stopping here also skips counting the remaining shops, so TotalCount
-                        // covers only shops visited before the page filled.
-                        if (allLogs.Count >= filter.PageSize) break; // 已收集足够记录
                     }
 
                     return (allLogs.Take(filter.PageSize).ToList(), totalCount);

@@ -85,8 +85,8 @@ namespace PelneFen.ViewModels
         [RelayCommand]
         public void ClearLogs()
         {
-            // CurrentPage is kept, so reloading after clearing queries that page of an empty log.
             _logService.Clear();
+            CurrentPage = 1;
             LoadLogs();
         }
 

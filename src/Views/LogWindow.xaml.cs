@@ -25,6 +25,7 @@ namespace PelneFen.Views
 
         private void Search_Click(object sender, RoutedEventArgs e)
         {
+            _viewModel.CurrentPage = 1;
             _viewModel.LoadLogs();
         }
 

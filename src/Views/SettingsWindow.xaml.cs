@@ -197,13 +197,16 @@ namespace PelneFen.Views
             if (!_isCapturingShortcut || _capturingShortcutKey is null)
                 return;
 
+            // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+
             // A modifier key on its own never completes a shortcut. Returning here keeps capture
             // active so the next non-modifier key is combined with whichever modifiers are still
             // held.
-            if (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl ||
-                e.Key == Key.LeftAlt || e.Key == Key.RightAlt ||
-                e.Key == Key.LeftShift || e.Key == Key.RightShift ||
-                e.Key == Key.LWin || e.Key == Key.RWin)
+            if (key == Key.LeftCtrl || key == Key.RightCtrl ||
+                key == Key.LeftAlt || key == Key.RightAlt ||
+                key == Key.LeftShift || key == Key.RightShift ||
+                key == Key.LWin || key == Key.RWin)
             {
                 return;
             }
@@ -221,7 +224,7 @@ namespace PelneFen.Views
 
             // On a conflict the capture ends and the shortcut keeps its previous key. The user has
             // to click the button again to retry.
-            if (CheckShortcutConflict(e.Key, modifiers, _capturingShortcutKey))
+            if (CheckShortcutConflict(key, modifiers, _capturingShortcutKey))
             {
                 EndShortcutCapture();
                 e.Handled = true;
@@ -231,7 +234,7 @@ namespace PelneFen.Views
             // This mutates the ShortcutKey instance shared with the view model's collection, so
             // SaveShortcuts persists the new value without any copy being made.
             var shortcut = _capturingShortcutKey;
-            shortcut.Key = e.Key;
+            shortcut.Key = key;
             shortcut.Modifiers = modifiers;
 
             _viewModel.SaveShortcuts();

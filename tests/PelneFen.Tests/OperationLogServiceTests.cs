@@ -101,8 +101,11 @@ public class OperationLogServiceTests
 
         var seen = new List<string>();
         for (var page = 1; page <= 3; page++)
-            seen.AddRange(_service.Query(new LogFilter { ShopIds = new List<string> { _shop, otherShop }, PageIndex = page, PageSize = 2 })
-                .Items.Select(l => l.Summary));
+        {
+            var (items, total) = _service.Query(new LogFilter { ShopIds = new List<string> { _shop, otherShop }, PageIndex = page, PageSize = 2 });
+            Assert.Equal(6, total); // a full page still counts the other files and shops
+            seen.AddRange(items.Select(l => l.Summary));
+        }
         Assert.Equal(new[] { "A1", "A2", "A3", "B1", "B2", "B3" }, seen.OrderBy(x => x));
     }
 }
