@@ -411,14 +411,6 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         if (_currentSummaryDataGrid == null || SelectedTab == null)
             return;
 
-        // With no rows, the summary grid is emptied, but the top summary bar keeps its previous
-        // values.
-        if (SelectedTab.Items.Count == 0)
-        {
-            _currentSummaryDataGrid.ItemsSource = null;
-            return;
-        }
-
         // 计算汇总数据
         long totalImpressions = 0;
         long totalClicks = 0;

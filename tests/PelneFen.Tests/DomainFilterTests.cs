@@ -8,6 +8,9 @@ public class DomainFilterTests
 {
     private static readonly string ConfigFile = Path.Combine(AppContext.BaseDirectory, "Config", "domains.json");
 
+    // File.Delete needs the folder, which a fresh output folder has only once another test made it.
+    public DomainFilterTests() => Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
+
     [Fact]
     public void ByDefaultEveryAddressPassesAndABlockedDomainStopsItselfAndItsSubdomainsButNoLookAlike()
     {
