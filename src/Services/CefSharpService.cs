@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CefSharp;
+using CefSharp.Wpf;
 
 namespace PelneFen.Services
 {
@@ -17,7 +18,7 @@ namespace PelneFen.Services
         /// <summary>
         /// 引擎是否已初始化
         /// </summary>
-        public static bool IsInitialized => Cef.IsInitialized;
+        public static bool IsInitialized => Cef.IsInitialized == true;
 
         /// <summary>
         /// 初始化引擎（可重复调用，不抛异常），返回引擎是否可用
@@ -26,7 +27,7 @@ namespace PelneFen.Services
         {
             lock (_lock)
             {
-                if (Cef.IsInitialized) return true;
+                if (Cef.IsInitialized == true) return true;
 
                 try
                 {
@@ -52,7 +53,7 @@ namespace PelneFen.Services
         {
             try
             {
-                if (Cef.IsInitialized) Cef.Shutdown();
+                if (Cef.IsInitialized == true) Cef.Shutdown();
             }
             catch (Exception ex)
             {
@@ -77,7 +78,7 @@ namespace PelneFen.Services
             {
                 if (!_requestContexts.TryGetValue(accountId, out var context))
                 {
-                    context = new RequestContext(GetAccountCachePath(accountId));
+                    context = new RequestContext(new RequestContextSettings { CachePath = GetAccountCachePath(accountId), PersistSessionCookies = true });
                     _requestContexts[accountId] = context;
                 }
                 return context;

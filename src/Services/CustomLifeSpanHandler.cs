@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.Wpf;
 
 namespace PelneFen.Services
 {
@@ -11,13 +10,29 @@ namespace PelneFen.Services
         /// <summary>
         /// 在当前浏览器加载目标地址，并取消原生弹出窗口
         /// </summary>
-        public bool OnBeforePopup(ChromiumWebBrowser browser, string targetUrl)
+        public bool OnBeforePopup(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, string targetUrl, string targetFrameName,
+            WindowOpenDisposition targetDisposition, bool userGesture, IPopupFeatures popupFeatures, IWindowInfo windowInfo,
+            IBrowserSettings browserSettings, ref bool noJavascriptAccess, out IWebBrowser? newBrowser)
         {
             if (!string.IsNullOrEmpty(targetUrl))
             {
-                browser.Load(targetUrl);
+                chromiumWebBrowser.Load(targetUrl);
             }
+            newBrowser = null;
             return true;
+        }
+
+        public void OnAfterCreated(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
+        }
+
+        public bool DoClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
+            return false;
+        }
+
+        public void OnBeforeClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
         }
     }
 }

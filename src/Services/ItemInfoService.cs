@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using CefSharp;
 using CefSharp.Wpf;
 using PelneFen.Utils;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
+using CefSharp;
 using CefSharp.Wpf;
 using PelneFen.Utils;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using CefSharp;
 using CefSharp.Wpf;
 using PelneFen.Models;
 

@@ -3,8 +3,8 @@
 // listen to. Only the members PelneFen uses exist.
 namespace CefSharp;
 
-/// <summary>Engine start-up settings.</summary>
-public class CefSettings
+/// <summary>Engine start-up settings (the WPF ones are CefSharp.Wpf.CefSettings).</summary>
+public abstract class CefSettingsBase
 {
     public string RootCachePath { get; set; } = string.Empty;
     public string CachePath { get; set; } = string.Empty;
@@ -14,9 +14,9 @@ public class CefSettings
 /// <summary>The engine as a whole: there is none, so starting it only records the state.</summary>
 public static class Cef
 {
-    public static bool IsInitialized { get; private set; }
+    public static bool? IsInitialized { get; private set; }
 
-    public static bool Initialize(CefSettings settings)
+    public static bool Initialize(CefSettingsBase settings)
     {
         IsInitialized = true;
         return true;
@@ -49,8 +49,8 @@ public interface ICookieManager
 {
     Task<List<Cookie>> VisitAllCookiesAsync();
     Task<bool> SetCookieAsync(string url, Cookie cookie);
-    bool DeleteCookies(string url = "", string name = "", object? callback = null);
-    Task FlushStoreAsync();
+    bool DeleteCookies(string url = "", string name = "", IDeleteCookiesCallback? callback = null);
+    Task<bool> FlushStoreAsync();
 }
 
 /// <summary>An in-memory cookie store.</summary>
@@ -75,7 +75,7 @@ public class CookieManager : ICookieManager
         return Task.FromResult(true);
     }
 
-    public bool DeleteCookies(string url = "", string name = "", object? callback = null)
+    public bool DeleteCookies(string url = "", string name = "", IDeleteCookiesCallback? callback = null)
     {
         var host = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : string.Empty;
         lock (_cookies)
@@ -83,12 +83,27 @@ public class CookieManager : ICookieManager
         return true;
     }
 
-    public Task FlushStoreAsync() => Task.CompletedTask;
+    public Task<bool> FlushStoreAsync() => Task.FromResult(true);
+}
+
+public interface ICompletionCallback
+{
+}
+
+public interface IDeleteCookiesCallback
+{
 }
 
 public interface IRequestContext
 {
-    ICookieManager? GetCookieManager(object? callback);
+    ICookieManager? GetCookieManager(ICompletionCallback? callback);
+}
+
+/// <summary>Settings of a browser profile.</summary>
+public class RequestContextSettings
+{
+    public string CachePath { get; set; } = string.Empty;
+    public bool PersistSessionCookies { get; set; }
 }
 
 /// <summary>A browser profile: its cache folder and its own cookie store.</summary>
@@ -96,11 +111,37 @@ public class RequestContext : IRequestContext
 {
     private readonly CookieManager _cookieManager = new();
 
-    public RequestContext(string cachePath) => CachePath = cachePath;
+    public RequestContext(RequestContextSettings settings) => CachePath = settings.CachePath;
 
     public string CachePath { get; }
 
-    public ICookieManager? GetCookieManager(object? callback) => _cookieManager;
+    public ICookieManager? GetCookieManager(ICompletionCallback? callback) => _cookieManager;
+}
+
+/// <summary>A browser as the handlers see it.</summary>
+public interface IWebBrowser
+{
+    void Load(string url);
+}
+
+/// <summary>The browser's methods that the real library gives as extension methods (they need using CefSharp).</summary>
+public static class WebBrowserExtensions
+{
+    public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script, TimeSpan? timeout = null, bool useImmediatelyInvokedFuncExpression = false) =>
+        ((Wpf.ChromiumWebBrowser)browser).EvaluateScriptAsync(script);
+
+    public static void ExecuteScriptAsync(this IWebBrowser browser, string script) => _ = browser.EvaluateScriptAsync(script);
+
+    public static void Stop(this IWebBrowser browser) { }
+
+    public static void Back(this IWebBrowser browser) => ((Wpf.ChromiumWebBrowser)browser).Back();
+
+    public static void Forward(this IWebBrowser browser) => ((Wpf.ChromiumWebBrowser)browser).Forward();
+
+    public static void Reload(this IWebBrowser browser, bool ignoreCache = false) => ((Wpf.ChromiumWebBrowser)browser).Reload(ignoreCache);
+
+    public static ICookieManager? GetCookieManager(this IWebBrowser browser, ICompletionCallback? callback = null) =>
+        ((Wpf.ChromiumWebBrowser)browser).GetCookieManager(callback);
 }
 
 public interface IBrowser
@@ -113,31 +154,88 @@ public interface IFrame
     bool IsMain { get; }
 }
 
+/// <summary>One part of a request body.</summary>
+public interface IPostDataElement
+{
+    byte[] Bytes { get; }
+}
+
+public class PostDataElement : IPostDataElement
+{
+    public byte[] Bytes { get; set; } = Array.Empty<byte>();
+}
+
+/// <summary>A request body.</summary>
+public interface IPostData
+{
+    IList<IPostDataElement> Elements { get; }
+}
+
+public class PostData : IPostData
+{
+    public IList<IPostDataElement> Elements { get; } = new List<IPostDataElement>();
+}
+
 /// <summary>A request the browser is about to send.</summary>
 public interface IRequest
 {
     string Url { get; }
     string Method { get; }
-    string? PostData { get; }
+    IPostData? PostData { get; }
 }
 
 public class Request : IRequest
 {
     public string Url { get; set; } = string.Empty;
     public string Method { get; set; } = "GET";
-    public string? PostData { get; set; }
+    public IPostData? PostData { get; set; }
 }
 
-/// <summary>Sees each request before it is sent; true cancels it.</summary>
+public interface IRequestCallback
+{
+}
+
+public enum CefReturnValue
+{
+    Cancel,
+    Continue
+}
+
+/// <summary>Sees one request before it is sent; Cancel cancels it.</summary>
+public interface IResourceRequestHandler
+{
+    CefReturnValue OnBeforeResourceLoad(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, IRequestCallback callback);
+}
+
+/// <summary>Gives each request the handler that sees it; null lets it pass.</summary>
 public interface IRequestHandler
 {
-    bool OnBeforeResourceLoad(Wpf.ChromiumWebBrowser browser, IRequest request);
+    IResourceRequestHandler? GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling);
+}
+
+public interface IPopupFeatures
+{
+}
+
+public interface IWindowInfo
+{
+}
+
+public interface IBrowserSettings
+{
+}
+
+public enum WindowOpenDisposition
+{
 }
 
 /// <summary>Decides about popups; true cancels the native popup window.</summary>
 public interface ILifeSpanHandler
 {
-    bool OnBeforePopup(Wpf.ChromiumWebBrowser browser, string targetUrl);
+    bool OnBeforePopup(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, string targetUrl, string targetFrameName, WindowOpenDisposition targetDisposition, bool userGesture, IPopupFeatures popupFeatures, IWindowInfo windowInfo, IBrowserSettings browserSettings, ref bool noJavascriptAccess, out IWebBrowser? newBrowser);
+    void OnAfterCreated(IWebBrowser chromiumWebBrowser, IBrowser browser);
+    bool DoClose(IWebBrowser chromiumWebBrowser, IBrowser browser);
+    void OnBeforeClose(IWebBrowser chromiumWebBrowser, IBrowser browser);
 }
 
 public class LoadingStateChangedEventArgs : EventArgs

@@ -3,10 +3,15 @@
 // unless a test's own call has set ScriptAnswer, with which the test plays the web site.
 namespace CefSharp.Wpf;
 
+/// <summary>Engine start-up settings of the WPF browser.</summary>
+public class CefSettings : CefSettingsBase
+{
+}
+
 #if WINDOWS
-public class ChromiumWebBrowser : System.Windows.Controls.Control, IDisposable
+public class ChromiumWebBrowser : System.Windows.Controls.Control, IWebBrowser, IDisposable
 #else
-public class ChromiumWebBrowser : IDisposable
+public class ChromiumWebBrowser : IWebBrowser, IDisposable
 #endif
 {
     private sealed class MainFrame : IFrame
@@ -80,7 +85,10 @@ public class ChromiumWebBrowser : IDisposable
     private void Navigate(string url, bool addToHistory)
     {
         if (string.IsNullOrEmpty(url)) return;
-        if (RequestHandler?.OnBeforeResourceLoad(this, new Request { Url = url }) == true) return;
+        var request = new Request { Url = url };
+        var disableDefaultHandling = false;
+        var resourceRequestHandler = RequestHandler?.GetResourceRequestHandler(this, new BrowserHost(this), new MainFrame(), request, true, false, string.Empty, ref disableDefaultHandling);
+        if (resourceRequestHandler?.OnBeforeResourceLoad(this, new BrowserHost(this), new MainFrame(), request, null!) == CefReturnValue.Cancel) return;
 
         if (addToHistory)
         {
@@ -99,29 +107,27 @@ public class ChromiumWebBrowser : IDisposable
         });
     }
 
-    public void Reload(bool ignoreCache = false)
+    internal void Reload(bool ignoreCache)
     {
         if (_historyIndex >= 0) Navigate(_history[_historyIndex], false);
     }
 
-    public void Stop() { }
-
-    public void Back()
+    internal void Back()
     {
         if (CanGoBack) Navigate(_history[--_historyIndex], false);
     }
 
-    public void Forward()
+    internal void Forward()
     {
         if (CanGoForward) Navigate(_history[++_historyIndex], false);
     }
 
     public IBrowser? GetBrowser() => new BrowserHost(this);
 
-    public ICookieManager? GetCookieManager(object? callback = null) =>
+    internal ICookieManager? GetCookieManager(ICompletionCallback? callback) =>
         RequestContext?.GetCookieManager(callback) ?? _ownCookies;
 
-    public Task<JavascriptResponse> EvaluateScriptAsync(string script)
+    internal Task<JavascriptResponse> EvaluateScriptAsync(string script)
     {
         if (ScriptAnswer == null)
             return Task.FromResult(new JavascriptResponse { Success = false, Message = "没有浏览器引擎：脚本无法执行" });
@@ -134,8 +140,6 @@ public class ChromiumWebBrowser : IDisposable
             return Task.FromResult(new JavascriptResponse { Success = false, Message = ex.Message });
         }
     }
-
-    public void ExecuteScriptAsync(string script) => _ = EvaluateScriptAsync(script);
 
     public void Dispose()
     {

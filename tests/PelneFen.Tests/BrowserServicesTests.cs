@@ -1,3 +1,4 @@
+using System.Text;
 using CefSharp;
 using CefSharp.Wpf;
 using PelneFen.Models;
@@ -26,19 +27,26 @@ public class BrowserServicesTests
     public void TokenIsTakenOnlyFromAlimamaJsonRequestsAndLoginPointIdAlsoFromTheBody()
     {
         var id = Guid.NewGuid().ToString("N");
-        var handler = new CustomRequestHandler(id);
+        IRequestHandler handler = new CustomRequestHandler(id);
         var browser = new ChromiumWebBrowser();
+        void Send(Request request)
+        {
+            var disableDefaultHandling = false;
+            Assert.Equal(CefReturnValue.Continue, handler.GetResourceRequestHandler(browser, browser.GetBrowser(), null, request, false, false, "", ref disableDefaultHandling)!
+                .OnBeforeResourceLoad(browser, browser.GetBrowser(), null, request, null));
+        }
 
-        handler.OnBeforeResourceLoad(browser, new Request { Url = "https://one.alimama.com/index.html?csrfId=page" });
-        handler.OnBeforeResourceLoad(browser, new Request { Url = "https://example.com/api.json?csrfId=foreign" });
-        handler.OnBeforeResourceLoad(browser, new Request { Url = "https://one.alimama.com/a.json?bizCode=x" });
+        Send(new Request { Url = "https://one.alimama.com/index.html?csrfId=page" });
+        Send(new Request { Url = "https://example.com/api.json?csrfId=foreign" });
+        Send(new Request { Url = "https://one.alimama.com/a.json?bizCode=x" });
         Assert.Null(GlobalTokenService.Instance.GetToken(id));
 
-        handler.OnBeforeResourceLoad(browser, new Request { Url = "https://one.alimama.com/a.json?csrfId=c1", Method = "POST", PostData = "{\"loginPointId\":\"body\"}" });
+        var body = new PostData { Elements = { new PostDataElement { Bytes = Encoding.UTF8.GetBytes("{\"loginPointId\":\"body\"}") } } };
+        Send(new Request { Url = "https://one.alimama.com/a.json?csrfId=c1", Method = "POST", PostData = body });
         Assert.Equal("body", GlobalTokenService.Instance.GetLoginPointId(id));
 
         // A later request without loginPointId keeps the one already known.
-        handler.OnBeforeResourceLoad(browser, new Request { Url = "https://one.alimama.com/b.json?csrfId=c2" });
+        Send(new Request { Url = "https://one.alimama.com/b.json?csrfId=c2" });
         Assert.Equal("c2_1_1_1", GlobalTokenService.Instance.GetCsrfId(id));
         Assert.Equal("body", GlobalTokenService.Instance.GetLoginPointId(id));
     }
@@ -47,7 +55,10 @@ public class BrowserServicesTests
     public void PopupOpensInTheSameBrowserAndTheNativeWindowIsCancelled()
     {
         var browser = new ChromiumWebBrowser();
-        Assert.True(new CustomLifeSpanHandler().OnBeforePopup(browser, "https://one.alimama.com/index.html"));
+        var noJavascriptAccess = false;
+        Assert.True(new CustomLifeSpanHandler().OnBeforePopup(browser, browser.GetBrowser(), null, "https://one.alimama.com/index.html", "",
+            default, true, null, null, null, ref noJavascriptAccess, out var newBrowser));
+        Assert.Null(newBrowser);
         Assert.Equal("https://one.alimama.com/index.html", browser.Address);
     }
 
