@@ -137,6 +137,7 @@ namespace PelneFen.Services
                 int totalCount = 0;
                 int totalPages = 1;
                 int consecutiveErrors = 0; // 连续错误计数
+                bool longWaitDone = false; // 当前页是否已等待过30秒
 
                 // 第一页获取总数
                 progress?.Report("正在获取商品总数...");
@@ -189,20 +190,41 @@ namespace PelneFen.Services
 
                     // Pages 2–50 wait 2 s, except pages 20 and 40, which wait 6 s. Pages 51–100
                     // wait 10 s each. The delay also applies before every retry.
-                    await Task.Delay(delayMs, cancellationToken);
+                    try
+                    {
+                        await Task.Delay(delayMs, cancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        result.Message = "操作已取消";
+                        result.ItemIds = allItemIds.ToList();
+                        result.TotalCount = totalCount;
+                        result.Success = true;
+                        result.Duration = stopwatch.Elapsed;
+                        return result;
+                    }
 
                     var pageResult = await FetchPageAsync(browser, tokenInfo, page, cancellationToken);
                     // A failed page is never skipped. Decrementing page makes the loop's increment
-                    // land on the same page again. Retries have no upper limit, so only success or
-                    // cancel ends them.
+                    // land on the same page again. Retries end on success, on cancel, or when the
+                    // page still fails after one long wait.
                     if (!pageResult.Success)
                     {
                         // 失败时等待后重试，不跳过
                         consecutiveErrors++;
-                        // On the third consecutive failure it pauses 30 s and resets the counter,
-                        // so each group of three quick retries is followed by a long wait.
+                        // On the third consecutive failure it pauses 30 s once and resets the
+                        // counter. If three more failures follow, it stops with the IDs so far.
                         if (consecutiveErrors >= 3)
                         {
+                            if (longWaitDone)
+                            {
+                                result.Message = $"获取第 {page} 页失败: {pageResult.Message}";
+                                result.ItemIds = allItemIds.ToList();
+                                result.TotalCount = totalCount;
+                                result.Duration = stopwatch.Elapsed;
+                                return result;
+                            }
+                            longWaitDone = true;
                             // 连续3次失败，等待30秒后重试
                             for (int countdown = 30; countdown > 0; countdown--)
                             {
@@ -232,6 +254,7 @@ namespace PelneFen.Services
 
                     // 成功则重置错误计数
                     consecutiveErrors = 0;
+                    longWaitDone = false;
 
                     // The error counter is reset only after a success, so failures on different
                     // pages in a row still add up.
@@ -257,8 +280,8 @@ namespace PelneFen.Services
             }
             catch (OperationCanceledException)
             {
-                // Cancellation during a delay ends here with Success false and no IDs, unlike the
-                // checks inside the loop.
+                // Cancellation during the 30-second wait ends here with Success false and no IDs,
+                // unlike the checks inside the loop.
                 result.Message = "操作已取消";
             }
             catch (Exception ex)
