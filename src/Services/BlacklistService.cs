@@ -60,7 +60,7 @@ namespace PelneFen.Services
                     _cacheTime = DateTime.Now;
                     return _cachedData;
                 }
-                catch (Exception)
+                catch (Exception) when (!File.Exists(_blacklistPath))
                 {
                     _cachedData = new BlacklistData();
                     _cacheTime = DateTime.Now;
@@ -91,13 +91,15 @@ namespace PelneFen.Services
                     var json = JsonSerializer.Serialize(data, options);
                     File.WriteAllText(_blacklistPath, json);
                     // The cache is replaced only after the write succeeds. If the write throws,
-                    // the exception is swallowed, the cache keeps its earlier timestamp, and
-                    // callers still get true or a count.
+                    // the cache is dropped so the next load rereads the file, and the exception
+                    // reaches the caller.
                     _cachedData = data;
                     _cacheTime = DateTime.Now;
                 }
                 catch (Exception)
                 {
+                    _cachedData = null;
+                    throw;
                 }
             }
         }

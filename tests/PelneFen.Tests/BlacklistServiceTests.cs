@@ -35,4 +35,16 @@ public class BlacklistServiceTests
         window.ClearBlacklist();
         Assert.Equal(0, BlacklistService.GetAllShopBlacklistCounts(new List<string> { shop })[shop]);
     }
+
+    [Fact]
+    public void UnreadableBlacklistFileIsNotOverwrittenByTheNextAdd()
+    {
+        var shop = Guid.NewGuid().ToString("N");
+        var path = Path.Combine(CefSharpService.GetAccountCachePath(shop), "blacklist.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{\"Items\":[{\"ItemId\":1001,");
+
+        Assert.ThrowsAny<Exception>(() => new BlacklistService(shop).AddToBlacklist(1002, "蓝色衬衫"));
+        Assert.Equal("{\"Items\":[{\"ItemId\":1001,", File.ReadAllText(path));
+    }
 }
