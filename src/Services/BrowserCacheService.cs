@@ -52,8 +52,15 @@ public class BrowserCacheService
             }
             
             // Folder names come from the local time to the millisecond, e.g. 20240101093015123;
-            // two accounts created in the same millisecond would get the same folder.
+            // a numeric suffix is appended when that name is already taken.
             var folderName = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+            var baseFolderName = folderName;
+            var suffix = 1;
+            while (_cacheConfigs.Any(c => c.CacheFolderName == folderName) ||
+                   Directory.Exists(Path.Combine(_baseCachePath, folderName)))
+            {
+                folderName = $"{baseFolderName}_{suffix++}";
+            }
             var newConfig = new BrowserCacheConfig
             {
                 AccountId = account.Id,
