@@ -507,6 +507,17 @@ public class DisplayPlanDataService : IDisposable
         // this window after the run.
         _isHiddenMode = true;
 
+        // A visible debug window left from an earlier call is closed together with its browser
+        // before the hidden one takes over the fields.
+        if (_debugWindow != null)
+        {
+            var oldBrowser = _browser;
+            _debugWindow.Close();
+            _debugWindow = null;
+            _browser = null;
+            oldBrowser?.Dispose();
+        }
+
         var requestContext = CefSharpService.CreateRequestContext(_accountId);
         _browser = new ChromiumWebBrowser
         {
@@ -581,8 +592,9 @@ public class DisplayPlanDataService : IDisposable
                 _debugWindow.Close();
                 _debugWindow = null;
             }
-            // The reference is dropped so the finally check in GetPlansFromNetworkAsync does not
-            // destroy it twice.
+            // The browser is disposed and the reference dropped so the finally check in
+            // GetPlansFromNetworkAsync does not destroy it twice.
+            _browser?.Dispose();
             _browser = null;
         }
         catch (Exception ex)
@@ -1124,8 +1136,6 @@ public class DisplayPlanDataService : IDisposable
             
             if (_browser != null)
             {
-                // Only here is the browser disposed. In DestroyHiddenBrowser the reference is just
-                // dropped after the window closes.
                 _browser.Dispose();
                 _browser = null;
             }
