@@ -242,18 +242,35 @@ namespace PelneFen.Services
                     {
                         delayMs = 5000;
                     }
-                    await Task.Delay(delayMs, cancellationToken);
+                    try
+                    {
+                        await Task.Delay(delayMs, cancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        result.Message = "操作已取消";
+                        result.Plans = allPlans;
+                        result.TotalCount = totalCount;
+                        result.Success = true;
+                        result.Duration = stopwatch.Elapsed;
+                        return result;
+                    }
 
                     var pageResult = await FetchPageAsync(browser, tokenInfo, startDate, endDate, page, cancellationToken);
 
                     if (!pageResult.Success)
                     {
                         consecutiveErrors++;
-                        // After three failures in a row, pause 30 s, then retry the same page.
-                        // There is no overall retry limit, so a page that keeps failing loops
-                        // until cancelled.
+                        // After three failures in a row, pause 30 s, then retry the same page
+                        // once more; a further failure ends the fetch.
                         if (consecutiveErrors >= 3)
                         {
+                            if (consecutiveErrors > 3)
+                            {
+                                result.Message = $"获取第 {page} 页失败: {pageResult.Message}";
+                                result.Duration = stopwatch.Elapsed;
+                                return result;
+                            }
                             for (int countdown = 30; countdown > 0; countdown--)
                             {
                                 if (cancellationToken.IsCancellationRequested)
@@ -268,7 +285,7 @@ namespace PelneFen.Services
                                 progress?.Report($"访问频繁，等待中 {countdown}秒...");
                                 await Task.Delay(1000, cancellationToken);
                             }
-                            consecutiveErrors = 0;
+                            consecutiveErrors = 3;
                             // Decrementing here undoes the loop's increment so the same page is
                             // fetched again.
                             page--;
