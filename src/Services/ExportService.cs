@@ -47,32 +47,37 @@ namespace PelneFen.Services
                     // The property is looked up by its Field name on T. An unknown name or a null
                     // value becomes an empty cell instead of an error, so a typo in Field gives a
                     // blank column.
-                    var propertyValue = typeof(T)
+                    var rawValue = typeof(T)
                         .GetProperty(orderedColumns[i].Field)?
-                        .GetValue(item)?.ToString() ?? "";
+                        .GetValue(item);
+                    var propertyValue = rawValue?.ToString() ?? "";
                     
                     var cell = worksheet.Cell(row, i + 1);
 
-                    // The value is always written as its ToString() text. The number formats below
-                    // only change how the cell is displayed and aligned.
+                    // The value is first written as its ToString() text. For formatted column types a
+                    // numeric or date value is then written as is, so the number formats below apply.
                     cell.Value = propertyValue;
 
                     // 根据列类型设置单元格格式
                     switch (orderedColumns[i].DataType)
                     {
                         case ColumnDataType.Currency:
+                            SetTypedValue(cell, rawValue);
                             cell.Style.NumberFormat.Format = "¥#,##0.00";
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                             break;
                         case ColumnDataType.Number:
+                            SetTypedValue(cell, rawValue);
                             cell.Style.NumberFormat.Format = "#,##0";
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                             break;
                         case ColumnDataType.Percent:
+                            SetTypedValue(cell, rawValue);
                             cell.Style.NumberFormat.Format = "0.00%";
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                             break;
                         case ColumnDataType.Date:
+                            SetTypedValue(cell, rawValue);
                             cell.Style.NumberFormat.Format = "yyyy-MM-dd";
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                             break;
@@ -101,6 +106,16 @@ namespace PelneFen.Services
             worksheet.SheetView.FreezeRows(1);
 
             workbook.SaveAs(filePath);
+        }
+
+        private static void SetTypedValue(IXLCell cell, object? rawValue)
+        {
+            if (rawValue is DateTime dateValue)
+                cell.Value = dateValue;
+            else if (rawValue is byte || rawValue is sbyte || rawValue is short || rawValue is ushort
+                || rawValue is int || rawValue is uint || rawValue is long || rawValue is ulong
+                || rawValue is float || rawValue is double || rawValue is decimal)
+                cell.Value = Convert.ToDouble(rawValue);
         }
 
         /// <summary>
