@@ -274,7 +274,10 @@ namespace PelneFen.Services
             {
                 lock (_lock)
                 {
+                    var snapshotCount = cachedFeedbacks.Count;
+                    var addedSince = LoadOfflineCache().Skip(snapshotCount).ToList();
                     cachedFeedbacks.RemoveAll(f => successIds.Contains(cachedFeedbacks.IndexOf(f)));
+                    cachedFeedbacks.AddRange(addedSince);
 
                     var json = JsonSerializer.Serialize(cachedFeedbacks, new JsonSerializerOptions
                     {
