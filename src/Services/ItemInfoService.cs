@@ -242,7 +242,17 @@ namespace PelneFen.Services
                     }
 
                     // 解析响应
-                    using var doc = JsonDocument.Parse(responseText);
+                    JsonDocument parsed;
+                    try
+                    {
+                        parsed = JsonDocument.Parse(responseText);
+                    }
+                    catch (JsonException ex)
+                    {
+                        result.Message = "响应解析失败: " + ex.Message;
+                        continue;
+                    }
+                    using var doc = parsed;
                     var root = doc.RootElement;
 
                     // Items are read only when info.ok is the JSON literal true. A string or

@@ -73,9 +73,11 @@ public class ItemTests
     {
         var calls = 0;
         var refuseAll = false;
+        var loginPageAt = -1;
         var (accountId, browser) = Platform.LoggedInShop(script =>
         {
             calls++;
+            if (calls == loginPageAt) return "<html>登录</html>";
             if (refuseAll || calls == 1) return Platform.Refused("限流");
             var ids = Platform.Body(script).GetProperty("itemIdList").EnumerateArray().Select(i => long.Parse(i.GetString()!));
             return Platform.Ok("{\"count\":1,\"list\":[" + string.Join(",", ids.Select(i => Item(i))) + "]}");
@@ -88,6 +90,11 @@ public class ItemTests
         var partly = await service.GetItemInfoAsync(accountId, browser, Enumerable.Range(1, 41).Select(i => (long)i).ToList());
         Assert.True(partly.Success);
         Assert.Equal(new long[] { 41 }, partly.Items.Select(i => i.ItemId));
+
+        // A login page instead of JSON loses only its own page.
+        loginPageAt = calls + 2;
+        var loggedOut = await service.GetItemInfoAsync(accountId, browser, Enumerable.Range(1, 41).Select(i => (long)i).ToList());
+        Assert.Equal(Enumerable.Range(1, 40).Select(i => (long)i), loggedOut.Items.Select(i => i.ItemId));
 
         refuseAll = true;
         var none = await service.GetItemInfoAsync(accountId, browser, new List<long> { 1 });
