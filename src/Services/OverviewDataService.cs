@@ -211,6 +211,7 @@ namespace PelneFen.Services
             File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss}] 使用{(showWindow ? "显示" : "隐藏")}窗口获取数据\n");
             
             ChromiumWebBrowser? separateBrowser = null;
+            System.Windows.Window? hostWindow = null;
             try
             {
                 // 创建独立浏览器
@@ -236,6 +237,22 @@ namespace PelneFen.Services
                     // The debug window now owns the browser as its Content. That is why the
                     // finally block only disposes the browser in hidden mode.
                     debugWindow.Show();
+                }
+                else
+                {
+                    // 隐藏模式下放入屏幕外的宿主窗口，使浏览器进入可视树
+                    hostWindow = new System.Windows.Window
+                    {
+                        Width = 1,
+                        Height = 1,
+                        Left = -10000,
+                        Top = -10000,
+                        WindowStyle = WindowStyle.None,
+                        ShowInTaskbar = false,
+                        ShowActivated = false,
+                        Content = separateBrowser
+                    };
+                    hostWindow.Show();
                 }
                 
                 // 等待页面加载
@@ -308,6 +325,7 @@ namespace PelneFen.Services
                     // belongs to it. If Application.Current is null, no dispose happens.
                     System.Windows.Application.Current?.Dispatcher.Invoke(new Action(() =>
                     {
+                        hostWindow?.Close();
                         separateBrowser.Dispose();
                     }));
                 }
@@ -446,6 +464,14 @@ namespace PelneFen.Services
         for (var i = 0; i < allDivs.length; i++) {
             var text = (allDivs[i].innerText || '').trim();
             if (text.indexOf('账户总余额') !== -1 && text.indexOf('元') !== -1) {
+                // 只取最内层包含标签的div
+                var innerDivs = allDivs[i].querySelectorAll('div');
+                var hasInner = false;
+                for (var k = 0; k < innerDivs.length; k++) {
+                    var innerText = innerDivs[k].innerText || '';
+                    if (innerText.indexOf('账户总余额') !== -1 && innerText.indexOf('元') !== -1) { hasInner = true; break; }
+                }
+                if (hasInner) continue;
                 // 找到标签容器，查找相邻的值容器
                 var parent = allDivs[i].parentElement;
                 if (parent) {
