@@ -542,9 +542,9 @@ namespace PelneFen.Services
             // 过滤数据 - 只在有实际数据时应用过滤
             var hasActualPlanType = allPlans.Any(p => !string.IsNullOrEmpty(p.PlanType));
             // Filtering is skipped when no extracted plan has a bid type or when planType is
-            // empty, so an unreadable bid column returns everything. Otherwise only plans whose
+            // empty or "all", so an unreadable bid column returns everything. Otherwise only plans whose
             // PlanType equals planType exactly are kept.
-            if (hasActualPlanType && !string.IsNullOrEmpty(planType))
+            if (hasActualPlanType && !string.IsNullOrEmpty(planType) && planType != "all")
             {
                 var filtered = allPlans.Where(p => p.PlanType == planType).ToList();
                 return filtered;
@@ -582,6 +582,15 @@ namespace PelneFen.Services
             // Set again here so the cleanup in GetPlansFromNetworkAsync treats this browser as
             // disposable, even if a debug window was used before.
             _isHiddenMode = true;
+
+            if (_debugWindow != null || _browser != null)
+            {
+                var previousBrowser = _browser;
+                _debugWindow?.Close();
+                _debugWindow = null;
+                _browser = null;
+                previousBrowser?.Dispose();
+            }
 
             // The request context is per account, so each shop keeps its own login cookies and
             // cache.
@@ -655,8 +664,8 @@ namespace PelneFen.Services
                     _debugWindow.Close();
                     _debugWindow = null;
                 }
-                // The reference is dropped without Dispose here; Cleanup is the only place that
-                // calls Dispose on the browser.
+                // The browser is disposed and the reference dropped once its window is closed.
+                _browser?.Dispose();
                 _browser = null;
             }
             catch (Exception)
