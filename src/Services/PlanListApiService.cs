@@ -215,9 +215,20 @@ public class PlanListApiService
                 {
                     delayMs = 5000;
                 }
-                // Task.Delay throws OperationCanceledException on cancel, which lands in the outer
-                // catch with Success left false, unlike the explicit cancellation checks.
-                await Task.Delay(delayMs, cancellationToken);
+                // A cancel during the delay returns the pages so far, like the check above.
+                try
+                {
+                    await Task.Delay(delayMs, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    result.Message = "操作已取消";
+                    result.Plans = FilterByPlanType(allPlans, planType);
+                    result.TotalCount = totalCount;
+                    result.Success = true;
+                    result.Duration = sw.Elapsed;
+                    return result;
+                }
 
                 var pageResult = await FetchPageAsync(browser, tokenInfo, startDate, endDate, page, cancellationToken);
                 
@@ -228,6 +239,12 @@ public class PlanListApiService
                     // 如果连续失败太多次，加长延迟后重试
                     if (consecutiveErrors >= maxConsecutiveErrors)
                     {
+                        if (consecutiveErrors > maxConsecutiveErrors)
+                        {
+                            result.Message = $"获取第 {page} 页失败: {pageResult.Message}";
+                            result.Duration = sw.Elapsed;
+                            return result;
+                        }
                         // After three failures in a row the loop waits 30 one-second steps,
                         // checking cancellation each second so a cancel during the wait returns
                         // promptly with what was already fetched.
@@ -247,10 +264,10 @@ public class PlanListApiService
                             await Task.Delay(1000, cancellationToken);
                         }
                         
-                        consecutiveErrors = 0;
+                        consecutiveErrors = maxConsecutiveErrors;
                         // Decrementing page before continue makes the loop's page++ land on the
-                        // same page again, so a failing page is retried indefinitely; only
-                        // cancellation or an exception ends it.
+                        // same page again, so a failing page is retried once more after the
+                        // wait; a further failure ends the fetch.
                         page--; // 重试当前页
                         continue;
                     }
