@@ -56,7 +56,14 @@ public class ScheduleService : IDisposable
     /// </summary>
     private async void Timer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
-        await CheckAndExecuteScriptsAsync();
+        try
+        {
+            await CheckAndExecuteScriptsAsync();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[ScheduleService] 调度检查异常: {ex.Message}");
+        }
     }
 
     private async Task CheckAndExecuteScriptsAsync()
