@@ -456,7 +456,7 @@ public class ScriptExecutionService
             
             if (response.Success && response.Result != null)
             {
-                using var doc = JsonDocument.Parse(response.Result.ToString());
+                using var doc = ParseResponseOrEmpty(response.Result.ToString());
                 var root = doc.RootElement;
                 
                 bool success = false;
@@ -552,7 +552,7 @@ public class ScriptExecutionService
             
             if (response.Success && response.Result != null)
             {
-                using var doc = JsonDocument.Parse(response.Result.ToString());
+                using var doc = ParseResponseOrEmpty(response.Result.ToString());
                 var root = doc.RootElement;
                 
                 bool success = false;
@@ -614,6 +614,18 @@ public class ScriptExecutionService
             Message = message
         });
         Console.WriteLine($"[ScriptExecutionService] [{shopName}] {message}");
+    }
+
+    private static JsonDocument ParseResponseOrEmpty(string? text)
+    {
+        try
+        {
+            return JsonDocument.Parse(text ?? "");
+        }
+        catch (JsonException)
+        {
+            return JsonDocument.Parse("{}");
+        }
     }
 
     private class ShopExecutionResult

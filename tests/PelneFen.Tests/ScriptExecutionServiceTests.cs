@@ -136,6 +136,30 @@ public class ScriptExecutionServiceTests
         finally { added.ForEach(a => new AccountService().DeleteAccount(a.Id)); }
     }
 
+    [Fact]
+    public async Task DeleteAnsweredWithAPageInsteadOfJsonFailsOnlyThatPlan()
+    {
+        var added = new List<Account>();
+        try
+        {
+            var shop = NewShop(added);
+            var scripts = new List<string>();
+            var browser = Platform(scripts, Plan(301, 200, 10, 0.5m), Plan(302, 200, 10, 0.5m));
+            var platform = browser.ScriptAnswer!;
+            var deletes = 0;
+            browser.ScriptAnswer = s => s.Contains("/campaign/delete.json") && ++deletes == 2 ? "<html>登录</html>" : platform(s);
+            var service = new ScriptExecutionService();
+            service.SetBrowserProvider(_ => browser);
+            var script = Script(ConditionLogic.All, shop);
+            script.ActionType = OptimizeActionType.Delete;
+
+            var result = await service.ExecuteAsync(script);
+
+            Assert.Equal("处理了 2 个计划，成功 1 个，失败 1 个", result.Message);
+        }
+        finally { added.ForEach(a => new AccountService().DeleteAccount(a.Id)); }
+    }
+
     [Theory]
     [InlineData(ConditionLogic.And, "1")]
     [InlineData(ConditionLogic.All, "1")]
