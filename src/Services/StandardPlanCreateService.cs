@@ -96,15 +96,14 @@ namespace PelneFen.Services
         {
             // 构建 launchAreaStrList
             object launchAreaList;
-            // Region ids are passed through as a List<int> and serialize as JSON numbers, unlike
-            // the smart service, which sends strings.
+            // Region ids are converted from List<int> to strings, as in the smart service.
             if (config.AreaIds == null || config.AreaIds.Count == 0)
             {
                 launchAreaList = new[] { "all" };
             }
             else
             {
-                launchAreaList = config.AreaIds;
+                launchAreaList = config.AreaIds.Select(id => id.ToString()).ToList();
             } // 结束条件判断
 
             // 构建 launchPeriodList

@@ -69,7 +69,7 @@ public class DeliveryTemplateServiceTests
         });
 
         Assert.True(create.Success);
-        Assert.Contains("\"launchAreaStrList\":[310000,320000]", scripts[2]);
+        Assert.Contains("\"launchAreaStrList\":[\"310000\",\"320000\"]", scripts[2]);
         Assert.Contains("\"launchPeriodList\":[{\"dayOfWeek\":1,\"timeSpanList\":[{\"time\":\"00:00-08:00\",\"discount\":\"30\"}]}]", scripts[2]);
     }
 
