@@ -869,6 +869,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         IsRefreshing = true;
+        var refreshTab = SelectedTab;
         // CanRefresh depends on IsRefreshing but is not linked to it by attribute, so it is raised
         // by hand.
         OnPropertyChanged(nameof(CanRefresh));
@@ -880,15 +881,18 @@ public partial class MainViewModel : ObservableObject
             {
                 // The true argument, unlike the false in RefreshOverviewAsync, marks this as the
                 // manual refresh. Data that comes back null leaves the cards untouched.
-                var data = await _overviewDataService.GetDataAsync(browser, SelectedTab.AccountId, SelectedTab.ShopName, true, context, ShowDebugWindows);
+                var data = await _overviewDataService.GetDataAsync(browser, refreshTab.AccountId, refreshTab.ShopName, true, context, ShowDebugWindows);
                 if (data != null)
                 {
-                    UpdateOverviewCards(data);
+                    if (ReferenceEquals(SelectedTab, refreshTab))
+                        UpdateOverviewCards(data);
+                    else if (!string.IsNullOrEmpty(refreshTab.AccountId))
+                        UpdateOverviewCards(data, refreshTab.AccountId);
                 }
             }
 
             // The log entry is written even when no browser was found and no data came back.
-            _operationLogService.Log(SelectedTab?.AccountId ?? "", SelectedTab?.ShopName ?? "", "概览", "刷新", "手动刷新数据");
+            _operationLogService.Log(refreshTab.AccountId, refreshTab.ShopName, "概览", "刷新", "手动刷新数据");
         }
         finally
         {
