@@ -189,7 +189,7 @@ namespace PelneFen.Views
             // BuildConfig can await the whole-shop fetch. It returns null after it has already
             // shown its own message and restored the panels, so here it is enough to return.
             var config = await BuildConfig();
-            if (config == null)
+            if (config == null || _isClosing)
                 return;
 
             ProgressPanel.Visibility = Visibility.Visible;
