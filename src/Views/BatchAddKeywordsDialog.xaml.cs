@@ -160,8 +160,14 @@ public partial class BatchAddKeywordsDialog : Window
         }
         
         // 获取推广单元列表
+        StartButton.IsEnabled = false;
         var adUnits = await GetAdUnitsAsync();
-        // The null check is defensive. GetAdUnitsAsync always returns a list, possibly empty.
+        StartButton.IsEnabled = true;
+        if (_isClosing)
+        {
+            return;
+        }
+        // GetAdUnitsAsync returns null when a request fails, otherwise a list, possibly empty.
         if (adUnits == null || adUnits.Count == 0)
         {
             MessageBox.Show("无法获取推广单元信息", "错误", 
@@ -491,6 +497,11 @@ public partial class BatchAddKeywordsDialog : Window
             
             foreach (var plan in _selectedPlans)
             {
+                if (_isClosing)
+                {
+                    break;
+                }
+                
                 // 获取计划下的推广单元
                 var result = await adUnitService.GetAdUnitsAsync(
                     _accountId,
@@ -535,7 +546,8 @@ public partial class BatchAddKeywordsDialog : Window
         }
         catch (Exception)
         {
-            // 静默处理错误
+            // 获取失败时返回 null，由调用方提示
+            return null;
         }
         
         return adUnits;
