@@ -323,7 +323,7 @@ public partial class BrowserView : UserControl
         element.dispatchEvent(new Event('input', {{ bubbles: true }}));
         element.dispatchEvent(new Event('change', {{ bubbles: true }}));
 
-        console.log('[AutoFill] 设置值: ' + value);
+        console.log('[AutoFill] 设置值: ' + element.id);
     }}
 
     // 注入账号验证监听
