@@ -58,6 +58,7 @@ public partial class ColumnFilterWindow : Window
 
             // 保存原始数据用于模糊匹配
             _originalItems = new List<ColumnFilterItem>(FilterInfo.Items);
+            _originalSelection = _originalItems.Select(i => i.IsSelected).ToList();
 
             if (MultiSelectListBox != null)
                 MultiSelectListBox.ItemsSource = FilterInfo.Items;
@@ -102,6 +103,7 @@ public partial class ColumnFilterWindow : Window
                 FilterInfo.UseFuzzyMatch = UseFuzzyMatchCheckBox.IsChecked ?? false;
             if (FuzzyMatchTextBox != null)
                 FilterInfo.FuzzyMatchText = string.IsNullOrWhiteSpace(FuzzyMatchTextBox.Text) ? null : FuzzyMatchTextBox.Text.Trim();
+            RestoreOriginalItems();
         }
 
         // A true DialogResult tells the caller of ShowDialog that FilterInfo now holds the
@@ -112,6 +114,9 @@ public partial class ColumnFilterWindow : Window
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)
     {
+        for (int i = 0; i < _originalItems.Count && i < _originalSelection.Count; i++)
+            _originalItems[i].IsSelected = _originalSelection[i];
+        RestoreOriginalItems();
         DialogResult = false;
         Close();
     }
@@ -204,6 +209,7 @@ public partial class ColumnFilterWindow : Window
     }
 
     private List<ColumnFilterItem> _originalItems = new List<ColumnFilterItem>();
+    private List<bool> _originalSelection = new List<bool>();
 
     private void RestoreOriginalItems()
     {
