@@ -157,7 +157,7 @@ namespace PelneFen.Services
             string accountId,
             ChromiumWebBrowser browser,
             string campaignId,
-            List<(long adgroupId, long keywordId, string keyword)> keywords,
+            List<(long materialId, long adgroupId, string keyword)> keywords,
             double? bidPrice = 0.05,
             int matchScope = 4,
             IProgress<string>? progress = null,
@@ -180,7 +180,7 @@ namespace PelneFen.Services
                 var wordList = keywords.Select(k => new
                 {
                     campaignId = campaignId,
-                    adgroupId = k.Item2.ToString(),
+                    adgroupId = k.adgroupId.ToString(),
                     word = k.keyword,
                     price = bidPrice?.ToString("0.00"),
                     matchScope = matchScope,
