@@ -196,12 +196,9 @@ namespace PelneFen.Services
                     }
                     catch (OperationCanceledException)
                     {
-                        result.Message = "操作已取消";
-                        result.ItemIds = allItemIds.ToList();
-                        result.TotalCount = totalCount;
-                        result.Success = true;
-                        result.Duration = stopwatch.Elapsed;
-                        return result;
+                        // Same page again: the check at the top of the loop returns the pages so far.
+                        page--;
+                        continue;
                     }
 
                     var pageResult = await FetchPageAsync(browser, tokenInfo, page, cancellationToken);

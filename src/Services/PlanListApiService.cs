@@ -215,19 +215,15 @@ public class PlanListApiService
                 {
                     delayMs = 5000;
                 }
-                // A cancel during the delay returns the pages so far, like the check above.
                 try
                 {
                     await Task.Delay(delayMs, cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
-                    result.Message = "操作已取消";
-                    result.Plans = FilterByPlanType(allPlans, planType);
-                    result.TotalCount = totalCount;
-                    result.Success = true;
-                    result.Duration = sw.Elapsed;
-                    return result;
+                    // Same page again: the check at the top of the loop returns the pages so far.
+                    page--;
+                    continue;
                 }
 
                 var pageResult = await FetchPageAsync(browser, tokenInfo, startDate, endDate, page, cancellationToken);
