@@ -507,16 +507,9 @@ public class DisplayPlanDataService : IDisposable
         // this window after the run.
         _isHiddenMode = true;
 
-        // A visible debug window left from an earlier call is closed together with its browser
-        // before the hidden one takes over the fields.
-        if (_debugWindow != null)
-        {
-            var oldBrowser = _browser;
-            _debugWindow.Close();
-            _debugWindow = null;
-            _browser = null;
-            oldBrowser?.Dispose();
-        }
+        // A debug window left from an earlier call is closed together with its browser before
+        // the hidden one takes over the fields.
+        DestroyHiddenBrowser();
 
         var requestContext = CefSharpService.CreateRequestContext(_accountId);
         _browser = new ChromiumWebBrowser
@@ -587,6 +580,8 @@ public class DisplayPlanDataService : IDisposable
     {
         try
         {
+            // Taken first: closing a debug window clears _browser.
+            var browser = _browser;
             if (_debugWindow != null)
             {
                 _debugWindow.Close();
@@ -594,7 +589,7 @@ public class DisplayPlanDataService : IDisposable
             }
             // The browser is disposed and the reference dropped so the finally check in
             // GetPlansFromNetworkAsync does not destroy it twice.
-            _browser?.Dispose();
+            browser?.Dispose();
             _browser = null;
         }
         catch (Exception ex)

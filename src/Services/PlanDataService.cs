@@ -583,14 +583,9 @@ namespace PelneFen.Services
             // disposable, even if a debug window was used before.
             _isHiddenMode = true;
 
-            if (_debugWindow != null || _browser != null)
-            {
-                var previousBrowser = _browser;
-                _debugWindow?.Close();
-                _debugWindow = null;
-                _browser = null;
-                previousBrowser?.Dispose();
-            }
+            // A debug window left from an earlier call is closed together with its browser before
+            // the hidden one takes over the fields.
+            DestroyHiddenBrowser();
 
             // The request context is per account, so each shop keeps its own login cookies and
             // cache.
@@ -659,13 +654,15 @@ namespace PelneFen.Services
         {
             try
             {
+                // Taken first: closing a debug window clears _browser.
+                var browser = _browser;
                 if (_debugWindow != null)
                 {
                     _debugWindow.Close();
                     _debugWindow = null;
                 }
                 // The browser is disposed and the reference dropped once its window is closed.
-                _browser?.Dispose();
+                browser?.Dispose();
                 _browser = null;
             }
             catch (Exception)
