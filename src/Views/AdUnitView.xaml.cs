@@ -113,7 +113,6 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
     private string _accountId = string.Empty;
     private string _shopName = string.Empty;
-    private AdUnitDataService? _currentService;
     private AdUnitListApiService? _apiService;
     private CancellationTokenSource? _loadCancellationTokenSource;
     private readonly OperationLogService _logService = new OperationLogService();
@@ -910,12 +909,16 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
     private async Task LoadDataAsync(AdUnitTabInfo tab, List<PlanSelectionInfo> plans, int planType, DateTime startDate, DateTime endDate)
     {
         // One token source is shared by every tab. Cancelling stops all loads that hold its token,
-        // and a cancelled source is reused until the refresh button replaces it.
-        if (_loadCancellationTokenSource == null)
+        // and the next load replaces a cancelled source.
+        if (_loadCancellationTokenSource == null || _loadCancellationTokenSource.IsCancellationRequested)
         {
+            _loadCancellationTokenSource?.Dispose();
             _loadCancellationTokenSource = new CancellationTokenSource();
         }
         var cancellationToken = _loadCancellationTokenSource.Token;
+        // The page-scrape service belongs to this load, so loads in other tabs neither replace
+        // nor dispose it.
+        AdUnitDataService? currentService = null;
         
         try
         {
@@ -1049,7 +1052,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
             
             // The page fallback fetches one plan at a time. A failed plan is reported and skipped
             // after a one-second pause, so the others still load.
-            _currentService = new AdUnitDataService();
+            currentService = new AdUnitDataService();
 
             for (int i = 0; i < plans.Count; i++)
             {
@@ -1077,7 +1080,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
                         _ = Dispatcher.InvokeAsync(() => tab.LoadingProgress = "[网页] " + msg);
                     });
 
-                    var (units, _) = await _currentService.GetAdUnitsAsync(
+                    var (units, _) = await currentService.GetAdUnitsAsync(
                         _accountId,
                         plan.PlanId,
                         planType,
@@ -1167,8 +1170,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         {
             // The finally block always clears IsLoading, even on the early returns for a cache hit
             // or a cancellation.
-            _currentService?.Dispose();
-            _currentService = null;
+            currentService?.Dispose();
             await Dispatcher.InvokeAsync(() => tab.IsLoading = false);
         }
     }
@@ -1701,8 +1703,9 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
     private async void DeleteAdUnits_Click(object sender, RoutedEventArgs e)
     {
         if (SelectedTab == null) return;
+        var tab = SelectedTab;
 
-        if (SelectedTab.Items.Count == 0)
+        if (tab.Items.Count == 0)
         {
             System.Windows.MessageBox.Show("没有数据，请先加载数据", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -1741,7 +1744,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
         if (result != MessageBoxResult.Yes) return;
 
-        SelectedTab.IsLoading = true;
+        tab.IsLoading = true;
 
         var mainWindow = System.Windows.Window.GetWindow(this) as MainWindow;
         var browser = mainWindow?.GetCurrentBrowser();
@@ -1749,13 +1752,13 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         if (browser == null)
         {
             System.Windows.MessageBox.Show("无法获取浏览器实例", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-            SelectedTab.IsLoading = false;
+            tab.IsLoading = false;
             return;
         }
 
         try
         {
-            var bizCode = SelectedTab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
+            var bizCode = tab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
             var totalCount = selectedItems.Count;
             var successCount = 0;
             var failCount = 0;
@@ -1770,7 +1773,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
                 var currentProgress = i + 1;
                 var currentItems = Math.Min((i + 1) * batchSize, totalCount);
-                SelectedTab.LoadingProgress = $"正在删除 {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
+                tab.LoadingProgress = $"正在删除 {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
 
                 // long.Parse throws on an empty or non-numeric id. Here that happens outside the
                 // inner try, so it ends the whole operation, while the finally block still clears
@@ -1857,8 +1860,8 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
                             // units back.
                             foreach (var item in batchItems)
                             {
-                                SelectedTab.Items.Remove(item);
-                                SelectedTab.AllItems.Remove(item);
+                                tab.Items.Remove(item);
+                                tab.AllItems.Remove(item);
                             }
                             UpdateSummary();
                         }
@@ -1903,8 +1906,8 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         }
         finally
         {
-            SelectedTab.IsLoading = false;
-            SelectedTab.LoadingProgress = string.Empty;
+            tab.IsLoading = false;
+            tab.LoadingProgress = string.Empty;
         }
     }
     
@@ -1914,8 +1917,9 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
     private async void DeleteAndBlacklist_Click(object sender, RoutedEventArgs e)
     {
         if (SelectedTab == null) return;
+        var tab = SelectedTab;
 
-        if (SelectedTab.Items.Count == 0)
+        if (tab.Items.Count == 0)
         {
             System.Windows.MessageBox.Show("没有数据，请先加载数据", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -1958,7 +1962,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
         if (result != MessageBoxResult.Yes) return;
 
-        SelectedTab.IsLoading = true;
+        tab.IsLoading = true;
 
         var mainWindow = System.Windows.Window.GetWindow(this) as MainWindow;
         var browser = mainWindow?.GetCurrentBrowser();
@@ -1966,13 +1970,13 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         if (browser == null)
         {
             System.Windows.MessageBox.Show("无法获取浏览器实例", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-            SelectedTab.IsLoading = false;
+            tab.IsLoading = false;
             return;
         }
 
         try
         {
-            var bizCode = SelectedTab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
+            var bizCode = tab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
             var totalCount = selectedItems.Count;
             var successCount = 0;
             var failCount = 0;
@@ -1985,7 +1989,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
                 var currentProgress = i + 1;
                 var currentItems = Math.Min((i + 1) * batchSize, totalCount);
-                SelectedTab.LoadingProgress = $"正在删除 {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
+                tab.LoadingProgress = $"正在删除 {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
 
                 var deleteArray = batchItems.Select(item => new
                 {
@@ -2059,8 +2063,8 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
                             foreach (var item in batchItems)
                             {
-                                SelectedTab.Items.Remove(item);
-                                SelectedTab.AllItems.Remove(item);
+                                tab.Items.Remove(item);
+                                tab.AllItems.Remove(item);
                             }
                             UpdateSummary();
                         }
@@ -2090,7 +2094,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
             // duplicates by product id.
             if (successCount > 0)
             {
-                SelectedTab.LoadingProgress = "正在添加到黑名单...";
+                tab.LoadingProgress = "正在添加到黑名单...";
                 var blacklistService = new BlacklistService(_accountId);
                 var blacklistAdded = blacklistService.AddToBlacklistBatch(
                     selectedItems
@@ -2117,8 +2121,8 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         }
         finally
         {
-            SelectedTab.IsLoading = false;
-            SelectedTab.LoadingProgress = string.Empty;
+            tab.IsLoading = false;
+            tab.LoadingProgress = string.Empty;
         }
     }
 
@@ -2144,8 +2148,9 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
     private async Task UpdateAdUnitsStatus(string status, string actionName)
     {
         if (SelectedTab == null) return;
+        var tab = SelectedTab;
 
-        if (SelectedTab.Items.Count == 0)
+        if (tab.Items.Count == 0)
         {
             System.Windows.MessageBox.Show("没有数据，请先加载数据", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -2173,20 +2178,20 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
         if (result != MessageBoxResult.Yes) return;
 
-        SelectedTab.IsLoading = true;
+        tab.IsLoading = true;
         var mainWindow = System.Windows.Window.GetWindow(this) as MainWindow;
         var browser = mainWindow?.GetCurrentBrowser();
 
         if (browser == null)
         {
             System.Windows.MessageBox.Show($"无法获取浏览器实例", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-            SelectedTab.IsLoading = false;
+            tab.IsLoading = false;
             return;
         }
 
         try
         {
-            var bizCode = SelectedTab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
+            var bizCode = tab.PlanType == 3 ? "onebpDisplay" : "onebpSearch";
             var totalCount = selectedItems.Count;
             var successCount = 0;
             var failCount = 0;
@@ -2200,7 +2205,7 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
 
                 var currentProgress = i + 1;
                 var currentItems = Math.Min((i + 1) * batchSize, totalCount);
-                SelectedTab.LoadingProgress = $"正在{actionName} {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
+                tab.LoadingProgress = $"正在{actionName} {currentItems}/{totalCount}（第{currentProgress}/{batches}批）...";
 
                 // Each entry carries the target state in p. The array is still sent under the key
                 // deleteArray, which is the body shape used with updatePart.json.
@@ -2323,8 +2328,8 @@ public partial class AdUnitView : WpfUserControl, INotifyPropertyChanged
         }
         finally
         {
-            SelectedTab.IsLoading = false;
-            SelectedTab.LoadingProgress = string.Empty;
+            tab.IsLoading = false;
+            tab.LoadingProgress = string.Empty;
         }
     }
 
