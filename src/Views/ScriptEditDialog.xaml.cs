@@ -544,7 +544,6 @@ namespace PelneFen.Views
         public ScriptEditDialog()
         {
             InitializeComponent();
-            DataContext = this;
             _script = new AutoOptimizeScript
             {
                 IsEnabled = true,
@@ -565,6 +564,9 @@ namespace PelneFen.Views
             // The preview is computed once here so the text is filled in before any field is
             // touched.
             UpdateNextRunPreview();
+            // The bindings read Script, Conditions and AvailableShops, which the fields above set
+            // without notifications.
+            DataContext = this;
         }
         /// <summary>
         /// Every account becomes an unselected shop item. SetScript later marks the ones listed in
