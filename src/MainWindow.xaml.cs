@@ -1291,7 +1291,8 @@ else if (view is PlanListView planListView)
             
             _summaryDataGrid.Columns.Clear();
             
-            foreach (var column in _homeDataGrid.Columns)
+            // Dragging a header changes DisplayIndex, not the order of Columns.
+            foreach (var column in _homeDataGrid.Columns.OrderBy(c => c.DisplayIndex))
             {
                 if (column is DataGridTextColumn textColumn && textColumn.Binding is System.Windows.Data.Binding binding)
                 {
